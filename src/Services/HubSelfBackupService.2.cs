@@ -1,0 +1,32 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using BackupManager.Core.Model;
+using BackupManager.Hub.Data;
+using BackupManager.Hub.Email;
+using Dapper;
+using Microsoft.Extensions.Options;
+
+namespace BackupManager.Hub.Services;
+
+public sealed record HubSelfBackupState
+{
+    /// <summary>
+    /// Defaults to an empty list, so a state with no archives never exposes a null collection.
+    /// </summary>
+    public IReadOnlyList<HubSelfBackupRecord> Items { get; init; } = [];
+    public DateTimeOffset? LastSuccessUtc { get; init; }
+    public DateTimeOffset? LastAttemptUtc { get; init; }
+    public string? LastError { get; init; }
+}
+
+public sealed record HubSelfBackupRecord
+{
+    public required string FileName { get; init; }
+    public Guid? ChainId { get; init; }
+    public int ChainIndex { get; init; }
+    public BackupType Type { get; init; }
+    public required DateTimeOffset CreatedAtUtc { get; init; }
+    public long FileCount { get; init; }
+    public long ArchiveSizeBytes { get; init; }
+}
