@@ -12,7 +12,9 @@ public sealed class RecoveryCodeModel : HubPageModel
     /// <summary>Куда идти дальше — оттуда, куда пробирались, как на входе.</summary>
     [BindProperty(SupportsGet = true)] public string? ReturnUrl { get; set; }
 
-    /// <summary>Показанный код.</summary>
+    /// <summary>
+    /// Показанный код. The view puts this into both the field and copy button.
+    /// </summary>
     public string? Code { get; private set; }
 
     public IActionResult OnGet()
@@ -24,6 +26,7 @@ public sealed class RecoveryCodeModel : HubPageModel
     }
 
     /// <summary>
+    /// Continue link target; stays the site root unless set here.
     /// Only a local URL is followed. Anything else goes to the site root.
     /// </summary>
     public string ContinueUrl => Url.IsLocalUrl(ReturnUrl) ? ReturnUrl! : "/";
