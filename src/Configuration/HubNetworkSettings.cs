@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace BackupManager.Hub.Configuration;
 
 /// <summary>
@@ -32,6 +34,13 @@ public sealed record HubNetworkSettings
     /// Ultima direccion publica observada.
     /// </summary>
     public string LastPublicAddress { get; init; }
+
+    /// <summary>When the public address was last checked.</summary>
+    public DateTimeOffset? LastCheckedAtUtc { get; init; }
+
+    /// <summary>The Access view's names for the two values above; not stored twice.</summary>
+    [JsonIgnore] public string? DetectedAddress => LastPublicAddress;
+    [JsonIgnore] public DateTimeOffset? DetectedAt => LastCheckedAtUtc;
 
     /// <summary>Avisar en Telegram cuando la direccion publica cambie.</summary>
     public bool AnnounceAddressChange { get; init; } = true;

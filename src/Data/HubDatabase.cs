@@ -51,7 +51,7 @@ public sealed class HubDatabase
         return connection;
     }
 
-    public async Task InitializeAsync(CancellationToken cancellationToken)
+    public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         // This first check lets later calls skip the semaphore once setup is done. The second
         // check under the lock covers a caller that waited while another finished the setup.

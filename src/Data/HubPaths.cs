@@ -19,6 +19,8 @@ public sealed class HubPaths
     public string SecretsDirectory { get; }
     public string LogsDirectory { get; }
     public string CertificatesDirectory { get; }
+    /// <summary>The temp folder, the same as HubAppPaths.TempDirectory; callers create it.</summary>
+    public string TemporaryDirectory => Path.Combine(DataDirectory, "temp");
 
     /// <summary>
     /// Folders that already exist are left untouched, so repeated calls change nothing. Returns

@@ -300,4 +300,8 @@ public sealed class ConnectionGuard
 /// <param name="UntilUtc">До какого момента не пускают.</param>
 /// <param name="Times">Сколько раз этот адрес уже попадал в запрет — влияет на новый срок.</param>
 /// <param name="Reason">Чем именно он насолил.</param>
-public sealed record BlockedAddress(string Address, DateTimeOffset UntilUtc, int Times, string Reason);
+public sealed record BlockedAddress(string Address, DateTimeOffset UntilUtc, int Times, string Reason)
+{
+    /// <summary>The same moment as <see cref="UntilUtc"/>, under the name the Access view reads.</summary>
+    public DateTimeOffset Until => UntilUtc;
+}

@@ -360,7 +360,7 @@ public sealed class HubCertificateAuthority
     /// <summary>
     /// This fills the caches that IsAccepted relies on.
     /// </summary>
-    public async Task WarmUpAsync(CancellationToken cancellationToken)
+    public async Task WarmUpAsync(CancellationToken cancellationToken = default)
     {
         await GetAuthorityAsync(cancellationToken);
         await LoadPassesAsync(cancellationToken);
