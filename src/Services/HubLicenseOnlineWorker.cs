@@ -32,7 +32,7 @@ public sealed class HubLicenseOnlineWorker : BackgroundService
             // An OperationCanceledException not caused by shutdown, such as a timeout inside the
             // sync, is logged and retried like any other failure; only the stopping token ends the
             // loop.
-            try { await _license.SyncOnlineAsync(confirmTrial: false, stoppingToken); }
+            try { await _license.SyncOnlineAsync(force: false, stoppingToken); }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
             catch (Exception ex)
             {
