@@ -1,0 +1,8 @@
+// Namespaces that files import without using a type from them.
+namespace BackupManager.Infrastructure
+{
+}
+
+namespace BackupManager.Infrastructure.Hub
+{
+}
