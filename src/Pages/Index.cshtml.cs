@@ -117,7 +117,7 @@ public sealed class IndexModel(HubRepository repository, HubSettingsRepository s
         // The totals are counted over the whole calendar, ignoring the query and the problems
         // switch. The header numbers therefore stay the same while the operator searches or
         // toggles.
-        var everything = CalendarClients.Build(Calendar);
+        var everything = CalendarClients.Build(Calendar, null);
         ClientCounts = (everything.Count, everything.Count(row => row.Problem));
     }
 

@@ -91,7 +91,7 @@ public sealed class LoginModel(
             await secrets.DeleteAsync("hub.admin.recovery.pending", cancellationToken);
             TempData["RecoveryCode"] = recovery;
             // Non-local return addresses are dropped here and below.
-            return RedirectToPage("/Settings/RecoveryCode", new { @return = Url.IsLocalUrl(ReturnUrl) ? ReturnUrl : null });
+            return RedirectToPage("/Settings/RecoveryCode", new { returnUrl = Url.IsLocalUrl(ReturnUrl) ? ReturnUrl : null });
         }
 
         return Url.IsLocalUrl(ReturnUrl) ? Redirect(ReturnUrl!) : RedirectToPage("/Index");
