@@ -623,7 +623,7 @@ public sealed class HubRepository(HubDatabase database, TimeProvider timeProvide
                                          AND j.machine_key = l.machine_key AND j.job_id = LOWER({r}.job_id) AND j.enabled = 1))
         """;
 
-    public async Task<IReadOnlyDictionary<string, (string?, string?)>> GetStorageLabelsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyDictionary<string, (string? Name, string? Note)>> GetStorageLabelsAsync(CancellationToken cancellationToken)
     {
         using var connection = await database.OpenAsync(cancellationToken);
 

@@ -201,7 +201,7 @@ public sealed class HubJobService
             };
 
         // Шаблон проверяют так же, как задание: с ошибкой его не заводят.
-        var templateProblem = ManagedJobsPublisher.Problem(job);
+        var templateProblem = ManagedJobsPublisher.Problem([job]);
         if (templateProblem is not null)
             return (null, "Шаблон «" + template.Name + "» с ошибкой: " + templateProblem);
 
@@ -304,7 +304,7 @@ public sealed class HubJobService
     private async Task<string?> CheckAsync(
         BackupJob job, string? archivePassword, CancellationToken cancellationToken)
     {
-        var problem = ManagedJobsPublisher.Problem(job);
+        var problem = ManagedJobsPublisher.Problem([job]);
         if (problem is not null) return problem;
 
         var archive = job.ArchivePasswordSecretId;

@@ -127,14 +127,14 @@ public sealed class HubSelfBackupService
                 var state = await ReadStateAsync(cancellationToken);
                 var plan = Plan(state, schedule, forceFull);
 
-                var provider = _storageFactory.Create(settings.Storage);
+                var provider = await _storageFactory.CreateAsync(settings.Storage.ToTarget(), cancellationToken);
                 await using (provider.ConfigureAwait(false))
                 {
                     var writer = await ResolveWriterAsync(schedule, cancellationToken);
                     var result = await writer.WriteAsync(
                         Stream(await CollectAsync(temporary, plan, schedule, cancellationToken)), temporary, cancellationToken);
 
-                    await UploadAsync(provider, result.ArchivePath, schedule.RemoteFolder, plan.FileName, result, cancellationToken);
+                    await UploadAsync(provider, result.ArchivePath, schedule.RemoteFolderName, plan.FileName, result, cancellationToken);
 
                     state = state with
                     {
@@ -150,7 +150,7 @@ public sealed class HubSelfBackupService
                     // cannot lose a copy that already reached storage.
                     await WriteStateAsync(state, cancellationToken);
 
-                    state = await CleanUpAsync(provider, schedule.RemoteFolder, state, schedule, cancellationToken);
+                    state = await CleanUpAsync(provider, schedule.RemoteFolderName, state, schedule, cancellationToken);
                     await WriteStateAsync(state, cancellationToken);
                 }
                 // On failure the directory stays and is cleared by RemoveLeftovers at the start of

@@ -297,7 +297,7 @@ public sealed class HubTelegramBot
             cancellationToken);
 
         // A failed send is only logged. The cursor still advances, so that reply is not retried.
-        if (sent.Outcome != DeliveryOutcome.Sent)
+        if (sent.Outcome != DeliveryOutcome.Delivered)
         {
             _logger.LogWarning("Ответ боту в чат {ChatId} не отправлен: {Error}", chatId, sent.Error);
         }
@@ -414,9 +414,9 @@ public sealed class HubTelegramBot
         string? scope,
         CancellationToken cancellationToken)
     {
-        // Only the first page of up to 500 reports is read; filtering happens afterwards, so the
+        // Only the last day's reports, up to 500, are read; filtering happens afterwards, so the
         // list can be shorter.
-        var reports = await _repository.GetReportsAsync(null, null, false, page: 1, perPage: 500, cancellationToken);
+        var reports = await _repository.GetReportsAsync(null, null, false, days: 1, limit: 500, cancellationToken);
 
         return reports
             .Where(r => r.Status is 4 or 5 or 6

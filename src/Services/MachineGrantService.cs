@@ -133,7 +133,7 @@ public sealed class LicenseGrantPublisher
         }
         // The block is stored before the seat is released; a machine with no client names is
         // passed null for the client.
-        await _repository.SetMachineBlockedAsync(publicKey, machine.MachineName, machine.ClientNames.FirstOrDefault(), isBlocked: true, "Компьютер отключён в центре отчётов", cancellationToken);
+        await _repository.SetMachineBlockedAsync(publicKey, machine.MachineName, machine.ClientNames.FirstOrDefault(), blocked: true, "Компьютер отключён в центре отчётов", cancellationToken);
         await _repository.ReleaseSeatAsync(publicKey, cancellationToken);
         _logger.LogWarning("Компьютер «{Machine}» отключён в центре отчётов", machine.MachineName);
         return "Компьютер «" + machine.MachineName + "» отключён: новые копии на нём остановятся при следующем запуске задания (стоп-лист уйдёт на хранилище с ближайшим опросом). Вернуть — «Подключить снова».";
@@ -142,7 +142,7 @@ public sealed class LicenseGrantPublisher
     public async Task<string> ReconnectAsync(string publicKey, CancellationToken cancellationToken)
     {
         // A null name is reported as the machine not having been disconnected.
-        var name = await _repository.SetMachineBlockedAsync(publicKey, null, null, isBlocked: false, null, cancellationToken);
+        var name = await _repository.SetMachineBlockedAsync(publicKey, null, null, blocked: false, null, cancellationToken);
         if (name is null)
         {
             return "Этот компьютер и не был отключён.";

@@ -337,7 +337,7 @@ public sealed class NotificationsModel(
             MaxApiResponse response = await max.CallAsync(
                 Settings.Max.ApiBaseUrl,
                 Settings.Max.ApiCertificateThumbprint,
-                token, HttpMethod.Get, "me", body: null, Settings.Max.SendTimeout, cancellationToken);
+                token, HttpMethod.Get, "me", payload: null, Settings.Max.SendTimeout, cancellationToken);
 
             if (!response.Ok)
             {
