@@ -25,7 +25,7 @@ public sealed record BackupReport
     public string? ArchiveFileName { get; init; }
     public string? RemotePath { get; init; }
     public int BackupsKept { get; init; }
-    public long? StoredBytes { get; init; }
+    public long StoredBytes { get; init; }
     public TimeSpan ExpectedInterval { get; init; }
     public int AttemptsMade { get; init; }
     public Errors.ErrorCategory? ErrorCategory { get; init; }
