@@ -17,6 +17,8 @@ internal sealed class HubApp : WebApplicationFactory<Program>
         DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("hub-app-").FullName;
         Environment.SetEnvironmentVariable("MIBETRO_DATA", DataDirectory);
         Environment.SetEnvironmentVariable("MIBETRO_PASSWORD", Password);
+        // No outside service is called: the licence site points at a closed local port.
+        Environment.SetEnvironmentVariable("MIBETRO_LICENSE_URL", "http://127.0.0.1:9/");
     }
 
     public string DataDirectory { get; }
