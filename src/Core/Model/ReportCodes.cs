@@ -2,6 +2,8 @@ namespace BackupManager.Core.Model;
 
 // The numbers are stored in the Hub database and compared raw (HubTelegramBot: kinds 2 and 3 are
 // problems whatever the status; statuses 4, 5, 6 are problems and 4 is a failure). Never renumber.
+// The data layer and the overview spell one value two ways (BackupRun / Snapshot, Success /
+// Completed): the second names are equal to the first, so both count the same reports.
 
 /// <summary>Kind of a report a machine uploads.</summary>
 public enum ReportKind
@@ -15,8 +17,8 @@ public enum ReportKind
     Heartbeat = 3,
     /// <summary>The start of a job's run (its checks before copying).</summary>
     Startup = 4,
-    /// <summary>A finished copy of a job.</summary>
-    Snapshot = 5,
+    /// <summary>A finished copy of a job: the run of a backup job.</summary>
+    Snapshot = BackupRun,
 }
 
 /// <summary>Outcome of a run; 0–3 are good, 4–6 are problems.</summary>
@@ -26,7 +28,7 @@ public enum BackupStatus
     Warning = 1,
     /// <summary>The copy was written and checked against the storage.</summary>
     Verified = 2,
-    Completed = 3,
+    Completed = Success,
     Failed = 4,
     Interrupted = 5,
     /// <summary>The checks before copying failed, nothing was copied.</summary>
