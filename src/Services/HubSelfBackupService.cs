@@ -141,7 +141,7 @@ public sealed class HubSelfBackupService
                         Items = state.Items.Append(record = new HubSelfBackupRecord(
                             plan.BackupId, plan.Type, plan.ChainId, plan.ChainIndex, result.MachineName,
                             plan.FileName, result.OriginalSizeBytes, result.ArchiveSizeBytes,
-                            result.ChecksumSha256, _timeProvider.GetUtcNow())).ToList(),
+                            result.ChecksumSha256, _timeProvider.GetUtcNow()) { FileCount = result.Metadata.FileCount }).ToList(),
                         LastAttemptUtc = startedAt,
                         LastSuccessUtc = _timeProvider.GetUtcNow(),
                         LastError = null
