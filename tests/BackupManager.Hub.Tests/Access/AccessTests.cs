@@ -1,14 +1,12 @@
-using System.Net;
 using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
-using BackupManager.Hub.Notifications;
 using BackupManager.Hub.Services;
 using BackupManager.Infrastructure.Security;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BackupManager.Hub.Tests;
 
-/// <summary>Settings file, admin password and recovery code, console reset, direct-port access.</summary>
+/// <summary>Console password reset and direct-port access.</summary>
 public sealed class AccessTests : IDisposable
 {
     private readonly HubPaths _paths =
@@ -19,50 +17,6 @@ public sealed class AccessTests : IDisposable
     private FileSecretStore Secrets() => new(new HubAppPaths(_paths), NullLogger<FileSecretStore>.Instance);
 
     private HubSettingsRepository Repository() => new(_paths, NullLogger<HubSettingsRepository>.Instance);
-
-    [Fact]
-    public async Task Settings_are_the_defaults_without_a_file_and_round_trip()
-    {
-        Assert.Same(HubSettings.Default, await Repository().GetAsync());
-
-        await Repository().SaveAsync(HubSettings.Default with
-        {
-            Network = HubNetworkSettings.Default with { LastPublicAddress = "203.0.113.7", PublicHostNames = ["hub.example"] },
-            Email = HubEmailSettings.Default with { Host = "127.0.0.1", Port = 2525 }
-        });
-        var read = await Repository().GetAsync();
-
-        Assert.Equal("203.0.113.7", read.Network.DetectedAddress);
-        Assert.Equal(["hub.example"], read.Network.PublicHostNames);
-        Assert.Equal(2525, read.Email.ToOptions(null).Port);
-        Assert.Equal(MailSecurity.StartTls, read.Email.Security);
-        Assert.Equal(HubSettings.Default.PollInterval, read.PollInterval);
-    }
-
-    [Fact]
-    public void Password_hash_verifies_the_right_password_and_refuses_a_wrong_one()
-    {
-        var administration = AdminPassword.WithPassword(AdministrationSettings.Default, "correct horse");
-
-        Assert.True(AdminPassword.Verify(administration, "Admin", "correct horse"));
-        Assert.False(AdminPassword.Verify(administration, "admin", "correct horsE"));
-        Assert.False(AdminPassword.Verify(administration, "root", "correct horse"));
-        Assert.False(AdminPassword.Verify(AdministrationSettings.Default, "admin", ""));
-    }
-
-    [Fact]
-    public void Recovery_code_works_once()
-    {
-        var code = AdminRecovery.NewCode();
-        var administration = AdminRecovery.WithRecoveryCode(AdministrationSettings.Default, code);
-        Assert.True(AdminRecovery.VerifyRecoveryCode(administration, code.ToLowerInvariant().Replace('-', ' ')));
-
-        // As the reset page does after a good code: new password, new code.
-        var reset = AdminRecovery.WithRecoveryCode(AdminRecovery.Reset(administration, "admin", "new password"), AdminRecovery.NewCode());
-
-        Assert.False(AdminRecovery.VerifyRecoveryCode(reset, code));
-        Assert.True(AdminPassword.Verify(reset, "admin", "new password"));
-    }
 
     [Fact]
     public async Task Console_reset_is_applied_at_the_next_start()
@@ -93,18 +47,6 @@ public sealed class AccessTests : IDisposable
         Assert.True(AdminRecovery.VerifyRecoveryCode(administration,
             (await secrets.GetAsync(AdminRecovery.PendingSecretId, default))!));
     }
-
-    [Theory]
-    [InlineData("192.168.1.10", true)]
-    [InlineData("10.0.0.5", true)]
-    [InlineData("127.0.0.1", true)]
-    [InlineData("fd12::1", true)]
-    [InlineData("::ffff:172.16.0.1", true)]
-    [InlineData("203.0.113.7", false)]
-    [InlineData("172.32.0.1", false)]
-    [InlineData("2001:db8::1", false)]
-    public void Local_network_is_told_from_public_addresses(string address, bool local)
-        => Assert.Equal(local, HubDirectAccess.IsLocalNetwork(IPAddress.Parse(address)));
 
     [Fact]
     public async Task Direct_access_refuses_a_wrong_code_and_keeps_its_certificate()

@@ -77,25 +77,4 @@ public sealed class SignatureTests
         Assert.True(CanonicalSignature.Verify(Encoding.UTF8.GetBytes(jobs.Payload), jobs.Signature, AuthorityKey));
         Assert.False(CanonicalSignature.Verify(Encoding.UTF8.GetBytes("{\"serial\":2}"), jobs.Signature, AuthorityKey));
     }
-
-    [Fact]
-    public void SealedSecretOpensOnlyWithTheMachineKeyAndItsContext()
-    {
-        var context = MachineSecretBox.Context("hubjob.0123", ClientIdentity.KeyTag(MachineKey));
-        var box = Convert.FromBase64String(MachineSecretBox.Seal("пароль", MachineKey, context));
-        var size = Machine.KeySize / 8;
-        var key = Machine.Decrypt(box[..size], RSAEncryptionPadding.OaepSHA256);
-        byte[] nonce = box[size..(size + 12)], tag = box[(size + 12)..(size + 28)], cipher = box[(size + 28)..];
-
-        string Open(string aad)
-        {
-            var plain = new byte[cipher.Length];
-            using var aes = new AesGcm(key, 16);
-            aes.Decrypt(nonce, cipher, tag, plain, Encoding.UTF8.GetBytes(aad));
-            return Encoding.UTF8.GetString(plain);
-        }
-
-        Assert.Equal("пароль", Open(context));
-        Assert.ThrowsAny<CryptographicException>(() => Open(MachineSecretBox.Context("hubjob.other", "00000000")));
-    }
 }

@@ -20,7 +20,7 @@ public sealed class ReportEventNotificationTests
         settings = settings with
         {
             Telegram = settings.Telegram with { NotifyOnSuccess = true },
-            Max = HubMaxSettings.Default with { Enabled = true, ApiBaseUrl = "https://max.test" },
+            Max = HubMaxSettings.Default with { Enabled = true, ApiBaseUrl = "https://127.0.0.1:9" },
         };
         await hub.Secrets.SetAsync(HubMaxSettings.Default.TokenSecretId, "MAX", CancellationToken.None);
         await hub.Repository.SaveRecipientAsync(HubChannel.Max, "501", "Иван", null, "Лютик", false, CancellationToken.None);

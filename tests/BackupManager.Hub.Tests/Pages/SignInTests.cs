@@ -48,6 +48,8 @@ public sealed class SignInTests
 
         var reset = await HubApp.PostAsync(stranger, "/PasswordReset", null, [.. fields, ("Code", code.ToLowerInvariant())]);
         Assert.Contains("Пароль администратора сменён", await TextAsync(reset));
+        var again = await HubApp.PostAsync(stranger, "/PasswordReset", null, [.. fields, ("Code", code)]);
+        Assert.Contains("Код восстановления не подходит", await TextAsync(again));
         Assert.DoesNotContain("Login", (await hub.SignedInAsync("forgotten-new-1")).Location);
     }
 }

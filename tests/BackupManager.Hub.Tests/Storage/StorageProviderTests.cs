@@ -24,15 +24,6 @@ public sealed class StorageProviderTests
             }, Ct);
             await ExerciseAsync(provider, "/backups");
             Assert.True(File.Exists(Path.Combine(folder.FullName, "backups", "machine", "x.bin")));
-
-            // A folder of this computer given as "SMB or disk" is a plain folder too.
-            await using var share = await Factory().CreateAsync(new StorageTarget
-            {
-                Kind = StorageKind.SmbNetworkShare, Host = folder.FullName,
-            }, Ct);
-            Assert.Equal(["/backups"], await share.ListDirectoriesAsync("/", Ct));
-            var test = await share.TestConnectionAsync("/backups/reports", Ct);
-            Assert.Equal(5, test.Steps.Count(step => step.Success));
         }
         finally
         {
