@@ -26,13 +26,13 @@ public static class AdminRecovery
             RecoveryCodeHash = null
         };
 
-    /// <summary>Twenty characters from 32 unambiguous ones (100 bits) in groups of four: ABCD-EFGH-….</summary>
-    public static string NewCode()
-        => string.Join('-', RandomNumberGenerator.GetItems(Alphabet.AsSpan(), 20).Chunk(4).Select(group => new string(group)));
+    /// <summary><paramref name="length"/> characters (20: 100 bits) from 32 unambiguous ones in groups of four: ABCD-EFGH-….</summary>
+    public static string NewCode(int length = 20)
+        => string.Join('-', RandomNumberGenerator.GetItems(Alphabet.AsSpan(), length).Chunk(4).Select(group => new string(group)));
 
     public static AdministrationSettings WithRecoveryCode(AdministrationSettings administration, string code)
         => administration with { RecoveryCodeHash = AdminPassword.Hash(Normalize(code)) };
 
-    private static string Normalize(string? code)
+    internal static string Normalize(string? code)
         => new((code ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 }

@@ -20,7 +20,6 @@ public sealed class HubDirectAccess
     public const string CertificateSecretId = "hub.direct.certificate";
 
     private const string CertificateFileName = "direct.pfx";
-    private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
     private static readonly TimeSpan CertificateLifetime = TimeSpan.FromDays(3650);
 
     private readonly HubPaths _paths;
@@ -106,13 +105,13 @@ public sealed class HubDirectAccess
         var presented = (authorization ?? string.Empty).Trim();
         if (presented.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             presented = presented["Bearer ".Length..];
-        if (Normalize(presented).Length == 0)
+        if (AdminRecovery.Normalize(presented).Length == 0)
             return false;
 
         var code = await GetCodeAsync(cancellationToken);
         return CryptographicOperations.FixedTimeEquals(
-            SHA256.HashData(Encoding.UTF8.GetBytes(Normalize(presented))),
-            SHA256.HashData(Encoding.UTF8.GetBytes(Normalize(code))));
+            SHA256.HashData(Encoding.UTF8.GetBytes(AdminRecovery.Normalize(presented))),
+            SHA256.HashData(Encoding.UTF8.GetBytes(AdminRecovery.Normalize(code))));
     }
 
     /// <summary>The connection code shown on the Storages page; made on first use.</summary>
@@ -152,13 +151,10 @@ public sealed class HubDirectAccess
 
     private async Task<string> StoreNewCodeAsync(CancellationToken cancellationToken)
     {
-        var code = string.Join('-', RandomNumberGenerator.GetItems(CodeAlphabet.AsSpan(), 12).Chunk(4).Select(group => new string(group)));
+        var code = AdminRecovery.NewCode(12);
         await _secrets.SetAsync(CodeSecretId, code, cancellationToken);
         return code;
     }
-
-    private static string Normalize(string code)
-        => new(code.Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 
     private X509Certificate2 CreateCertificate()
     {

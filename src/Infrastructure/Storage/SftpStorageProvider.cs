@@ -72,10 +72,8 @@ internal sealed class SftpStorageProvider : StorageProviderBase
     public override async Task EnsureDirectoryAsync(string path, CancellationToken cancellationToken)
     {
         await ReadyAsync(cancellationToken);
-        var current = "/";
-        foreach (var part in RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var current in FoldersDownTo(path))
         {
-            current = RemotePath.Combine(current, part);
             if (await AttributesAsync(current, cancellationToken) is null)
                 await _client.CreateDirectoryAsync(current, cancellationToken);
         }

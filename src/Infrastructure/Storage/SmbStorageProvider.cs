@@ -80,10 +80,8 @@ internal sealed class SmbStorageProvider : StorageProviderBase
     public override async Task EnsureDirectoryAsync(string path, CancellationToken cancellationToken)
     {
         await ReadyAsync(cancellationToken);
-        var current = "/";
-        foreach (var part in RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var current in FoldersDownTo(path))
         {
-            current = RemotePath.Combine(current, part);
             if (Local(current).Length == 0)
                 continue;
             Check(Open(Local(current), AccessMask.GENERIC_READ, CreateDisposition.FILE_OPEN_IF, CreateOptions.FILE_DIRECTORY_FILE, out var handle), current);

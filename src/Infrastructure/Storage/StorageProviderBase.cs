@@ -216,6 +216,14 @@ internal abstract class StorageProviderBase : IStorageProvider
         return builder.Uri;
     }
 
+    /// <summary>"/a", "/a/b", … down to the path.</summary>
+    protected static IEnumerable<string> FoldersDownTo(string path)
+    {
+        var current = "/";
+        foreach (var part in RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries))
+            yield return current = RemotePath.Combine(current, part);
+    }
+
     /// <summary>Copies a stream, reporting the bytes so far.</summary>
     protected static async Task CopyAsync(Stream source, Stream target, IProgress<long>? progress, CancellationToken cancellationToken)
     {

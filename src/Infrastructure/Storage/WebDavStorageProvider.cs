@@ -63,10 +63,8 @@ internal sealed class WebDavStorageProvider : StorageProviderBase
     public override async Task EnsureDirectoryAsync(string path, CancellationToken cancellationToken)
     {
         await ReadyAsync(cancellationToken);
-        var current = "/";
-        foreach (var part in RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var current in FoldersDownTo(path))
         {
-            current = RemotePath.Combine(current, part);
             using var response = await SendAsync(new HttpMethod("MKCOL"), current + "/", null, cancellationToken);
             // 405: the folder is already there.
             if (response.StatusCode != HttpStatusCode.MethodNotAllowed)
