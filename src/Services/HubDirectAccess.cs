@@ -105,12 +105,13 @@ public sealed class HubDirectAccess
         var presented = (authorization ?? string.Empty).Trim();
         if (presented.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             presented = presented["Bearer ".Length..];
-        if (AdminRecovery.Normalize(presented).Length == 0)
+        presented = AdminRecovery.Normalize(presented);
+        if (presented.Length == 0)
             return false;
 
         var code = await GetCodeAsync(cancellationToken);
         return CryptographicOperations.FixedTimeEquals(
-            SHA256.HashData(Encoding.UTF8.GetBytes(AdminRecovery.Normalize(presented))),
+            SHA256.HashData(Encoding.UTF8.GetBytes(presented)),
             SHA256.HashData(Encoding.UTF8.GetBytes(AdminRecovery.Normalize(code))));
     }
 
