@@ -275,6 +275,17 @@ try
                     return accepted;
                 };
             });
+
+            // After the handshake the pass is an accepted one: its use is recorded once per connection.
+            listen.Use(async (connection, next) =>
+            {
+                var pass = connection.Features.Get<Microsoft.AspNetCore.Http.Features.ITlsConnectionFeature>()?.ClientCertificate;
+
+                if (pass is not null)
+                    await authority.RecordUseAsync(pass.Thumbprint, (connection.RemoteEndPoint as IPEndPoint)?.Address, CancellationToken.None);
+
+                await next();
+            });
         });
     });
 

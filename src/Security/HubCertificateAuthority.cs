@@ -239,6 +239,34 @@ public sealed class HubCertificateAuthority
     }
 
     /// <summary>
+    /// Record a connection with an accepted pass on its record: when it was used and from which
+    /// address, as the Access page shows them.
+    /// </summary>
+    public async Task RecordUseAsync(string thumbprint, IPAddress? address, CancellationToken cancellationToken)
+    {
+        if (address is { IsIPv4MappedToIPv6: true })
+        {
+            address = address.MapToIPv4();
+        }
+
+        await _lock.WaitAsync(cancellationToken);
+        try
+        {
+            var passes = await LoadPassesAsync(cancellationToken);
+            var now = _timeProvider.GetUtcNow();
+            passes = passes with
+            {
+                Items = passes.Items.Select(p => Matches(p.Thumbprint, thumbprint) ? p with { LastSeen = now, LastAddress = address?.ToString() } : p).ToList()
+            };
+            await WritePassesAsync(passes, cancellationToken);
+        }
+        finally
+        {
+            _lock.Release();
+        }
+    }
+
+    /// <summary>
     /// Whether a pass is accepted: signed by the central's own authority, still inside its term,
     /// present in the list of issued passes and not revoked there.
     /// </summary>

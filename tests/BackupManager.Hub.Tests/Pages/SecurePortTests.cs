@@ -43,6 +43,9 @@ public sealed class SecurePortTests
         using var pass = X509CertificateLoader.LoadPkcs12(issued.Content, issued.Password);
 
         Assert.Equal(HttpStatusCode.OK, await GetAsync(secure, pass));
+        var used = Assert.Single(await authority.GetPassesAsync(default));
+        Assert.NotNull(used.LastSeen);
+        Assert.Equal("127.0.0.1", used.LastAddress);
         await Assert.ThrowsAsync<HttpRequestException>(() => GetAsync(secure, null));
         await authority.RevokeAsync(pass.Thumbprint, default);
         await Assert.ThrowsAsync<HttpRequestException>(() => GetAsync(secure, pass));
