@@ -8,6 +8,7 @@ using BackupManager.Core.Model;
 using BackupManager.Core.Storage;
 using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
+using BackupManager.Hub.Web;
 using BackupManager.Infrastructure.Archive;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -169,6 +170,12 @@ public sealed class HubSelfBackupService
                     LastAttemptUtc = startedAt,
                     LastError = exception.Message
                 }, CancellationToken.None);
+                // With «Сообщать о неудаче» on, the failure and its reason go to the administrators.
+                var current = await _settings.GetAsync(CancellationToken.None);
+                if (current.SelfBackup.NotifyOnFailure)
+                {
+                    await _notifier.AnnounceAsync($"❌ Копию центра сделать не удалось: {HubFormat.Explain(exception)}", current, CancellationToken.None);
+                }
                 throw;
             }
 

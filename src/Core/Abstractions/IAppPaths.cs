@@ -4,4 +4,5 @@ namespace BackupManager.Core.Abstractions;
 public interface IAppPaths
 {
     string SecretsDirectory { get; }
+    string StateDirectory { get; }
 }

@@ -9,8 +9,9 @@ namespace BackupManager.Infrastructure.Security;
 
 /// <summary>
 /// Secrets in files under <see cref="IAppPaths.SecretsDirectory"/>, one file per secret, AES-256-GCM
-/// encrypted with a random key kept in <c>store.key</c> in the same folder. The folder and the key are
-/// readable by the owner only; a file holds nonce, tag and cipher text, never the value itself.
+/// encrypted with a random key kept in <c>store.key</c> under <see cref="IAppPaths.StateDirectory"/>: outside
+/// the folders that the Hub's own copy takes, so copied secret files stay bound to this machine. The folders
+/// and the key are readable by the owner only; a file holds nonce, tag and cipher text, never the value itself.
 /// </summary>
 public sealed class FileSecretStore : ISecretStore
 {
@@ -19,12 +20,14 @@ public sealed class FileSecretStore : ISecretStore
     private const int NonceSize = 12, TagSize = 16;
 
     private readonly string _directory;
+    private readonly string _keyDirectory;
     private readonly ILogger<FileSecretStore> _logger;
     private readonly Lazy<byte[]> _key;
 
     public FileSecretStore(IAppPaths paths, ILogger<FileSecretStore> logger)
     {
         _directory = paths.SecretsDirectory;
+        _keyDirectory = paths.StateDirectory;
         _logger = logger;
         _key = new Lazy<byte[]>(LoadKey, LazyThreadSafetyMode.ExecutionAndPublication);
     }
@@ -84,15 +87,24 @@ public sealed class FileSecretStore : ISecretStore
 
     /// <summary>
     /// Reads the store key, making it on first use. A new key is written beside and moved into place
-    /// without overwriting, so two stores starting together end up with the same key.
+    /// without overwriting, so two stores starting together end up with the same key. A key that an
+    /// earlier version kept in the secrets folder is moved out of it, so its secrets stay readable.
     /// </summary>
     private byte[] LoadKey()
     {
-        var path = Path.Combine(_directory, KeyFileName);
+        var path = Path.Combine(_keyDirectory, KeyFileName);
+        var earlier = Path.Combine(_directory, KeyFileName);
         Directory.CreateDirectory(_directory);
+        Directory.CreateDirectory(_keyDirectory);
+        if (!File.Exists(path) && File.Exists(earlier))
+        {
+            OwnerOnly(_keyDirectory);
+            File.Move(earlier, path);
+        }
         if (!File.Exists(path))
         {
             OwnerOnly(_directory);
+            OwnerOnly(_keyDirectory);
             var temporary = path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
             File.WriteAllBytes(temporary, RandomNumberGenerator.GetBytes(32));
             OwnerOnly(temporary);

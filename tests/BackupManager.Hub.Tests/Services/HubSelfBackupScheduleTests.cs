@@ -1,13 +1,21 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
 using BackupManager.Core.Model;
 using BackupManager.Hub.Configuration;
+using BackupManager.Hub.Data;
 using BackupManager.Hub.Services;
 using BackupManager.Infrastructure.Archive;
+using BackupManager.Infrastructure.Security;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BackupManager.Hub.Tests;
 
 public sealed class HubSelfBackupScheduleTests
 {
+    private static HubSelfBackupService Backups(TestHub hub) => new(hub.Paths, hub.Database, hub.Settings, hub.Storages,
+        new ZipArchiveWriter(NullLogger<ZipArchiveWriter>.Instance, 1 << 20), hub.Secrets, hub.Notifier, hub.Clock,
+        NullLogger<HubSelfBackupService>.Instance);
+
     /// <summary>What <see cref="HubSelfBackupWorker"/> asks on every round: a copy is due once the scheduled moment passed.</summary>
     [Fact]
     public async Task ACopyIsDueOnlyAfterTheScheduledMomentAndAFailureWaitsAnHour()
@@ -19,9 +27,7 @@ public sealed class HubSelfBackupScheduleTests
             Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
             SelfBackup = HubSelfBackupSettings.Default with { Enabled = true, Day = DayOfWeek.Monday, TimeOfDay = TimeSpan.FromHours(2) },
         });
-        var backups = new HubSelfBackupService(hub.Paths, hub.Database, hub.Settings, hub.Storages,
-            new ZipArchiveWriter(NullLogger<ZipArchiveWriter>.Instance, 1 << 20), hub.Secrets, hub.Notifier, hub.Clock,
-            NullLogger<HubSelfBackupService>.Instance);
+        var backups = Backups(hub);
         DateTimeOffset Monday(int week, int hour, int minute = 0)
         {
             var local = new DateTime(2026, 12, 14 + 7 * week, hour, minute, 0);
@@ -45,5 +51,49 @@ public sealed class HubSelfBackupScheduleTests
         Assert.False(await backups.IsDueAsync(default));
         hub.Clock.Now = Monday(1, 3, 1);
         Assert.True(await backups.IsDueAsync(default));
+    }
+
+    [Fact]
+    public async Task AFailedCopyIsAnnouncedToTheAdministratorsOnlyWhenTheSwitchIsOn()
+    {
+        await using var hub = new TestHub();
+        await using var api = await BotApiStandIn.StartAsync();
+        var settings = await hub.TelegramToAsync(api);
+        var backups = Backups(hub);
+
+        // The main storage is not set up, so every copy fails.
+        await hub.Settings.SaveAsync(settings with { SelfBackup = settings.SelfBackup with { NotifyOnFailure = false } });
+        await Assert.ThrowsAnyAsync<Exception>(() => backups.RunAsync(false, default));
+        Assert.Empty(api.Texts());
+
+        await hub.Settings.SaveAsync(settings);
+        await Assert.ThrowsAnyAsync<Exception>(() => backups.RunAsync(false, default));
+        Assert.StartsWith("❌ Копию центра сделать не удалось: ", Assert.Single(api.Texts()));
+    }
+
+    [Fact]
+    public async Task ACopyWithoutAPasswordCarriesNoKeyThatOpensItsSecrets()
+    {
+        await using var hub = new TestHub();
+        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
+        await hub.Settings.SaveAsync(HubSettings.Default with
+        {
+            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
+        });
+        await hub.Secrets.SetAsync("hub.test", "storage-password-1", default);
+        await Backups(hub).RunAsync(true, default);
+
+        // The copied secret files, put into another Hub's data folder, can't be read there.
+        var elsewhere = new HubPaths(Path.Combine(hub.Paths.DataDirectory, "elsewhere")).EnsureCreated();
+        using (var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(store, "*.zip", SearchOption.AllDirectories))))
+        {
+            var secrets = zip.Entries.Where(e => e.FullName.StartsWith("hub/secrets/")).ToList();
+            Assert.NotEmpty(secrets);
+            Assert.DoesNotContain(zip.Entries, e => e.Name == "store.key");
+            secrets.ForEach(e => e.ExtractToFile(Path.Combine(elsewhere.SecretsDirectory, e.Name)));
+        }
+        var elsewhereStore = new FileSecretStore(new HubAppPaths(elsewhere), NullLogger<FileSecretStore>.Instance);
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => elsewhereStore.GetAsync("hub.test", default));
+        Assert.Equal("storage-password-1", await hub.Secrets.GetAsync("hub.test", default));
     }
 }
