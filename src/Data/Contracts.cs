@@ -66,6 +66,15 @@ public sealed class RecipientRow
     public string EventsCsv { get; init; } = string.Empty;
 }
 
+public sealed class QueuedMessage
+{
+    public long Id { get; init; }
+    public string ChannelCode { get; init; } = "telegram";
+    public string ChatId { get; init; } = string.Empty;
+    public string Text { get; init; } = string.Empty;
+    public long Attempts { get; init; }
+}
+
 public sealed record HubSummary
 {
     public long ClientCount { get; init; }

@@ -1089,6 +1089,103 @@ public sealed class HubRepository(HubDatabase database, TimeProvider timeProvide
         return updated > 0;
     }
 
+    /// <summary>
+    /// A message that did not go out and may go later. It counts as one attempt, to be repeated at
+    /// next.
+    /// </summary>
+    public async Task QueueMessageAsync(HubChannel channel, string chatId, string text, DateTimeOffset now, DateTimeOffset next, string? error, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        await connection.ExecuteAsync(
+            """
+            INSERT INTO outgoing_messages (channel, chat_id, text, created_at_utc, next_attempt_utc, attempts, last_error)
+            VALUES (@Channel, @ChatId, @Text, @Now, @Next, 1, @Error);
+            """,
+            new { Channel = ChannelNames.Code(channel), ChatId = chatId, Text = text, Now = Text(now), Next = Text(next), Error = error });
+    }
+
+    /// <summary>
+    /// Queued messages created before border and those whose recipient is gone are deleted.
+    /// Returns how many were.
+    /// </summary>
+    public async Task<int> DropStaleMessagesAsync(DateTimeOffset border, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        return await connection.ExecuteAsync(
+            """
+            DELETE FROM outgoing_messages
+             WHERE created_at_utc < @Border
+                OR NOT EXISTS (SELECT 1 FROM recipients r
+                                WHERE r.channel = outgoing_messages.channel AND r.chat_id = outgoing_messages.chat_id);
+            """, new { Border = Text(border) });
+    }
+
+    /// <summary>At most 100 queued messages due by now, oldest first, to enabled recipients only.</summary>
+    public async Task<IReadOnlyList<QueuedMessage>> GetDueMessagesAsync(DateTimeOffset now, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        var rows = await connection.QueryAsync<QueuedMessage>(
+            """
+            SELECT o.id AS Id, o.channel AS ChannelCode, o.chat_id AS ChatId, o.text AS Text, o.attempts AS Attempts
+              FROM outgoing_messages o
+              JOIN recipients r ON r.channel = o.channel AND r.chat_id = o.chat_id AND r.enabled = 1
+             WHERE o.next_attempt_utc <= @Now
+             ORDER BY o.id
+             LIMIT 100;
+            """, new { Now = Text(now) });
+
+        return [.. rows];
+    }
+
+    public async Task PostponeMessageAsync(long id, DateTimeOffset next, string? error, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        await connection.ExecuteAsync(
+            "UPDATE outgoing_messages SET attempts = attempts + 1, next_attempt_utc = @Next, last_error = @Error WHERE id = @Id;",
+            new { Id = id, Next = Text(next), Error = error });
+    }
+
+    public async Task DeleteMessageAsync(long id, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        await connection.ExecuteAsync("DELETE FROM outgoing_messages WHERE id = @Id;", new { Id = id });
+    }
+
+    /// <summary>
+    /// Takes the mark of this failure unless the same one was taken at or after border; false
+    /// means it was, and the alert is not sent again. The caller takes it before sending, so a
+    /// failed send does not repeat the alert on the next delivery.
+    /// </summary>
+    public async Task<bool> TakeFailureAlertAsync(string alertKey, string clientKey, string? jobName, DateTimeOffset now, DateTimeOffset border, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        var taken = await connection.ExecuteAsync(
+            """
+            INSERT INTO failure_alerts (alert_key, client_key, job_name, last_sent_utc) VALUES (@Key, @ClientKey, @Job, @Now)
+            ON CONFLICT(alert_key) DO UPDATE SET last_sent_utc = excluded.last_sent_utc
+             WHERE failure_alerts.last_sent_utc < @Border;
+            """,
+            new { Key = alertKey, ClientKey = clientKey, Job = jobName, Now = Text(now), Border = Text(border) });
+
+        return taken > 0;
+    }
+
+    /// <summary>The job's failure marks are lifted, so its next failure is announced at once.</summary>
+    public async Task ClearFailureAlertsAsync(string clientKey, string? jobName, CancellationToken cancellationToken)
+    {
+        using var connection = await database.OpenAsync(cancellationToken);
+
+        await connection.ExecuteAsync(
+            "DELETE FROM failure_alerts WHERE client_key = @Key AND job_name IS @Job;",
+            new { Key = clientKey, Job = jobName });
+    }
+
     public Task<IReadOnlyList<ReportDetailRow>> GetReportsAsync(string? clientName, string? jobName, bool onlyFailures, int days, int limit, CancellationToken cancellationToken)
         => GetReportsAsync(new ReportQuery
         {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Errors;
 using BackupManager.Core.Model;
@@ -8,7 +7,6 @@ using BackupManager.Hub.Data;
 using BackupManager.Hub.Notifications;
 using BackupManager.Hub.Web;
 using BackupManager.Infrastructure.Notifications;
-using Dapper;
 
 namespace BackupManager.Hub.Services;
 
@@ -21,7 +19,6 @@ namespace BackupManager.Hub.Services;
 public sealed class HubNotifier(
     HubSettingsRepository settingsRepository,
     HubRepository repository,
-    HubDatabase database,
     ISecretStore secrets,
     TelegramTransport transport,
     MaxBotClient max,
@@ -60,10 +57,7 @@ public sealed class HubNotifier(
                 return;
 
             // A good copy lifts the job's failure marks: its next failure is announced at once.
-            using (var connection = await database.OpenAsync(cancellationToken))
-                await connection.ExecuteAsync(
-                    "DELETE FROM failure_alerts WHERE client_key = @Key AND job_name IS @Job;",
-                    new { Key = clientKey, Job = report.JobName });
+            await repository.ClearFailureAlertsAsync(clientKey, report.JobName, cancellationToken);
             await SendAsync(HubEvent.Success, client,
                 $"✅ Копия сделана: {where}\nАрхив: {HubFormat.Size(report.ArchiveSizeBytes)}", settings, cancellationToken);
             return;
@@ -76,8 +70,9 @@ public sealed class HubNotifier(
             ReportKind.Heartbeat => "⚠️ Программа сообщает о неполадке",
             _ => report.Status == BackupStatus.Warning ? "⚠️ Копия с предупреждениями" : "❌ Сбой копии",
         };
-        if (await TakeFailureAsync($"{clientKey}|{report.JobName}|{report.Kind}|{report.Status}|{reason}",
-                clientKey, report.JobName, cancellationToken))
+        var now = timeProvider.GetUtcNow();
+        if (await repository.TakeFailureAlertAsync($"{clientKey}|{report.JobName}|{report.Kind}|{report.Status}|{reason}",
+                clientKey, report.JobName, now, now - FailureRepeat, cancellationToken))
             await SendAsync(HubEvent.Failure, client, $"{title}: {where}\n{reason}", settings, cancellationToken);
     }
 
@@ -155,28 +150,10 @@ public sealed class HubNotifier(
     public async Task<int> RetryQueuedAsync(HubSettings settings, CancellationToken cancellationToken)
     {
         var now = timeProvider.GetUtcNow();
-        List<QueuedMessage> due;
-        using (var connection = await database.OpenAsync(cancellationToken))
-        {
-            var dropped = await connection.ExecuteAsync(
-                """
-                DELETE FROM outgoing_messages
-                 WHERE created_at_utc < @Border
-                    OR NOT EXISTS (SELECT 1 FROM recipients r
-                                    WHERE r.channel = outgoing_messages.channel AND r.chat_id = outgoing_messages.chat_id);
-                """, new { Border = Text(now - QueueLifetime) });
-            if (dropped > 0)
-                logger.LogWarning("Из очереди выброшено недоставленных сообщений: {Count}", dropped);
-            due = (await connection.QueryAsync<QueuedMessage>(
-                """
-                SELECT o.id AS Id, o.channel AS ChannelCode, o.chat_id AS ChatId, o.text AS Text, o.attempts AS Attempts
-                  FROM outgoing_messages o
-                  JOIN recipients r ON r.channel = o.channel AND r.chat_id = o.chat_id AND r.enabled = 1
-                 WHERE o.next_attempt_utc <= @Now
-                 ORDER BY o.id
-                 LIMIT 100;
-                """, new { Now = Text(now) })).ToList();
-        }
+        var dropped = await repository.DropStaleMessagesAsync(now - QueueLifetime, cancellationToken);
+        if (dropped > 0)
+            logger.LogWarning("Из очереди выброшено недоставленных сообщений: {Count}", dropped);
+        var due = await repository.GetDueMessagesAsync(now, cancellationToken);
 
         var delivered = 0;
         var senders = new Dictionary<string, Sender?>(StringComparer.Ordinal);
@@ -189,16 +166,14 @@ public sealed class HubNotifier(
                 continue;
 
             var result = await SendOneAsync(send, message.ChatId, message.Text, cancellationToken);
-            using var connection = await database.OpenAsync(cancellationToken);
             if (result.Outcome == DeliveryOutcome.RetryLater)
             {
-                await connection.ExecuteAsync(
-                    "UPDATE outgoing_messages SET attempts = attempts + 1, next_attempt_utc = @Next, last_error = @Error WHERE id = @Id;",
-                    new { message.Id, Next = Text(timeProvider.GetUtcNow() + Pause(result, message.Attempts + 1)), result.Error });
+                await repository.PostponeMessageAsync(message.Id,
+                    timeProvider.GetUtcNow() + Pause(result, message.Attempts + 1), result.Error, cancellationToken);
                 continue;
             }
 
-            await connection.ExecuteAsync("DELETE FROM outgoing_messages WHERE id = @Id;", new { message.Id });
+            await repository.DeleteMessageAsync(message.Id, cancellationToken);
             if (result.Outcome == DeliveryOutcome.Delivered)
                 delivered++;
             else
@@ -235,17 +210,8 @@ public sealed class HubNotifier(
                 if (result.Outcome != DeliveryOutcome.RetryLater)
                     continue;
                 var now = timeProvider.GetUtcNow();
-                using var connection = await database.OpenAsync(cancellationToken);
-                await connection.ExecuteAsync(
-                    """
-                    INSERT INTO outgoing_messages (channel, chat_id, text, created_at_utc, next_attempt_utc, attempts, last_error)
-                    VALUES (@Channel, @ChatId, @Text, @Now, @Next, 1, @Error);
-                    """,
-                    new
-                    {
-                        Channel = ChannelNames.Code(group.Key), recipient.ChatId, Text = text, Now = Text(now),
-                        Next = Text(now + Pause(result, 1)), result.Error,
-                    });
+                await repository.QueueMessageAsync(group.Key, recipient.ChatId, text, now, now + Pause(result, 1),
+                    result.Error, cancellationToken);
             }
         }
     }
@@ -330,37 +296,7 @@ public sealed class HubNotifier(
         }
     }
 
-    /// <summary>
-    /// Whether this failure is to be announced: not when the same one went out within a day.
-    /// The mark is taken before sending, so a failed send does not repeat the alert on the next delivery.
-    /// </summary>
-    private async Task<bool> TakeFailureAsync(string alertKey, string clientKey, string? jobName, CancellationToken cancellationToken)
-    {
-        var now = timeProvider.GetUtcNow();
-        using var connection = await database.OpenAsync(cancellationToken);
-        var taken = await connection.ExecuteAsync(
-            """
-            INSERT INTO failure_alerts (alert_key, client_key, job_name, last_sent_utc) VALUES (@Key, @ClientKey, @Job, @Now)
-            ON CONFLICT(alert_key) DO UPDATE SET last_sent_utc = excluded.last_sent_utc
-             WHERE failure_alerts.last_sent_utc < @Border;
-            """,
-            new { Key = alertKey, ClientKey = clientKey, Job = jobName, Now = Text(now), Border = Text(now - FailureRepeat) });
-        return taken > 0;
-    }
-
     /// <summary>The server's own pause, else 2, 4, 8 … minutes, at most an hour.</summary>
     private static TimeSpan Pause(DeliveryResult result, long attempts) =>
         result.RetryAfter > TimeSpan.Zero ? result.RetryAfter : TimeSpan.FromMinutes(Math.Min(60, 1L << (int)Math.Min(attempts, 6)));
-
-    /// <summary>The fixed-width UTC form the repositories store, so text comparison is time order.</summary>
-    private static string Text(DateTimeOffset value) => value.UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
-
-    private sealed class QueuedMessage
-    {
-        public long Id { get; init; }
-        public string ChannelCode { get; init; } = "telegram";
-        public string ChatId { get; init; } = string.Empty;
-        public string Text { get; init; } = string.Empty;
-        public long Attempts { get; init; }
-    }
 }

@@ -25,7 +25,7 @@ public sealed class ReportEventNotificationTests
         await hub.Secrets.SetAsync(HubMaxSettings.Default.TokenSecretId, "MAX", CancellationToken.None);
         await hub.Repository.SaveRecipientAsync(HubChannel.Max, "501", "Иван", null, "Лютик", false, CancellationToken.None);
         using var max = new MaxApi();
-        var notifier = new HubNotifier(hub.Settings, hub.Repository, hub.Database, hub.Secrets, hub.Transport,
+        var notifier = new HubNotifier(hub.Settings, hub.Repository, hub.Secrets, hub.Transport,
             new MaxBotClient(NullLogger<MaxBotClient>.Instance, max), new SmtpMailSender(NullLogger<SmtpMailSender>.Instance),
             hub.Clock, NullLogger<HubNotifier>.Instance);
         var none = CancellationToken.None;

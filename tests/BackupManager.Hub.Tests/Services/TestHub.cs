@@ -25,7 +25,7 @@ public sealed class TestHub : IAsyncDisposable
         Bots = new HubBotRepository(Database, Clock);
         Secrets = new FileSecretStore(new HubAppPaths(Paths), NullLogger<FileSecretStore>.Instance);
         Settings = new HubSettingsRepository(Paths, NullLogger<HubSettingsRepository>.Instance);
-        Notifier = new HubNotifier(Settings, Repository, Database, Secrets, Transport,
+        Notifier = new HubNotifier(Settings, Repository, Secrets, Transport,
             new MaxBotClient(NullLogger<MaxBotClient>.Instance), new SmtpMailSender(NullLogger<SmtpMailSender>.Instance),
             Clock, NullLogger<HubNotifier>.Instance);
         Authority = new HubCertificateAuthority(Paths, Secrets, Clock, NullLogger<HubCertificateAuthority>.Instance);
