@@ -30,12 +30,16 @@ public sealed class HubServerCertificate
         var names = new List<string> { "localhost" };
         names.AddRange(network.PublicHostNames);
         if (!string.IsNullOrWhiteSpace(network.LastPublicAddress))
+        {
             names.Add(network.LastPublicAddress);
+        }
         names.AddRange(PublicAccessService.LocalAddresses());
 
         var certificate = await _authority.GetServerCertificateAsync(names, cancellationToken);
         if (Current?.Thumbprint == certificate.Thumbprint)
+        {
             return;
+        }
 
         // The old certificate is not disposed: a handshake in progress may still hold it.
         Volatile.Write(ref _current, certificate);

@@ -23,7 +23,9 @@ public static class BotTexts
     public static string Problems(IReadOnlyList<BotProblem> problems, int limit)
     {
         if (problems.Count == 0)
+        {
             return "✅ За сутки сбоев и предупреждений нет.";
+        }
 
         var lines = problems.Take(limit).Select(p =>
             $"{(p.Failed ? "❌" : "⚠️")} {HubFormat.Moment(p.CreatedAtUtcText)} · {p.Client} / {p.Machine}" +
@@ -36,7 +38,9 @@ public static class BotTexts
     public static string Silent(IReadOnlyList<BotSilent> silent)
     {
         if (silent.Count == 0)
+        {
             return "✅ Молчащих клиентов нет: все присылают отчёты вовремя.";
+        }
 
         return $"🔕 Молчат: {silent.Count}\n\n" + string.Join("\n", silent.Select(s =>
             $"• {s.Client} — последний отчёт {s.Ago}" +

@@ -53,7 +53,9 @@ public sealed class HubDirectAccess
             {
                 var stored = X509CertificateLoader.LoadPkcs12FromFile(path, password, X509KeyStorageFlags.Exportable);
                 if (stored.NotAfter > _timeProvider.GetUtcNow().LocalDateTime)
+                {
                     _certificate = stored;
+                }
             }
             catch (CryptographicException exception)
             {
@@ -79,15 +81,23 @@ public sealed class HubDirectAccess
     public static bool IsLocalNetwork(IPAddress? address)
     {
         if (address is null)
+        {
             return false;
+        }
         if (address.IsIPv4MappedToIPv6)
+        {
             address = address.MapToIPv4();
+        }
         if (IPAddress.IsLoopback(address))
+        {
             return true;
+        }
 
         var bytes = address.GetAddressBytes();
         if (address.AddressFamily == AddressFamily.InterNetworkV6)
+        {
             return address.IsIPv6LinkLocal || (bytes[0] & 0xFE) == 0xFC;
+        }
 
         return bytes[0] switch
         {
@@ -104,10 +114,14 @@ public sealed class HubDirectAccess
     {
         var presented = (authorization ?? string.Empty).Trim();
         if (presented.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+        {
             presented = presented["Bearer ".Length..];
+        }
         presented = AdminRecovery.Normalize(presented);
         if (presented.Length == 0)
+        {
             return false;
+        }
 
         var code = await GetCodeAsync(cancellationToken);
         return CryptographicOperations.FixedTimeEquals(
@@ -119,14 +133,18 @@ public sealed class HubDirectAccess
     public async Task<string> GetCodeAsync(CancellationToken cancellationToken)
     {
         if (_code is { } cached)
+        {
             return cached;
+        }
 
         await _lock.WaitAsync(cancellationToken);
         try
         {
             _code ??= await _secrets.GetAsync(CodeSecretId, cancellationToken);
             if (string.IsNullOrWhiteSpace(_code))
+            {
                 _code = await StoreNewCodeAsync(cancellationToken);
+            }
             return _code;
         }
         finally

@@ -54,7 +54,9 @@ public sealed class HubNotifier(
             && report.Status is not (BackupStatus.Warning or BackupStatus.Failed or BackupStatus.Interrupted or BackupStatus.PreflightFailed))
         {
             if (report.Kind != ReportKind.BackupRun || report.Status is null)
+            {
                 return;
+            }
 
             // A good copy lifts the job's failure marks: its next failure is announced at once.
             await repository.ClearFailureAlertsAsync(clientKey, report.JobName, cancellationToken);
@@ -73,7 +75,9 @@ public sealed class HubNotifier(
         var now = timeProvider.GetUtcNow();
         if (await repository.TakeFailureAlertAsync($"{clientKey}|{report.JobName}|{report.Kind}|{report.Status}|{reason}",
                 clientKey, report.JobName, now, now - FailureRepeat, cancellationToken))
+        {
             await SendAsync(HubEvent.Failure, client, $"{title}: {where}\n{reason}", settings, cancellationToken);
+        }
     }
 
     public Task NotifyAboutNewMachineAsync(ClientIdentityRequest request, HubSettings settings, CancellationToken cancellationToken) =>
@@ -97,19 +101,25 @@ public sealed class HubNotifier(
     public async Task NotifyBackupsAsync(IReadOnlyCollection<BackupReport> reports, CancellationToken cancellationToken)
     {
         if (reports.Count == 0)
+        {
             return;
+        }
         var settings = await settingsRepository.GetAsync(cancellationToken);
         foreach (var report in reports)
+        {
             await NotifyAboutReportAsync(report, settings, cancellationToken);
+        }
     }
 
     /// <summary>Клиенты, от которых нет отчётов дольше положенного.</summary>
     public async Task NotifyAboutSilenceAsync(IReadOnlyList<string> clients, HubSettings settings, CancellationToken cancellationToken)
     {
         foreach (var client in clients)
+        {
             await SendAsync(HubEvent.Silence, client,
                 $"🔕 Клиент «{client}» молчит: отчётов нет дольше, чем положено по его расписанию.\n" +
                 "Проверьте, включён ли компьютер и работает ли на нём программа.", settings, cancellationToken);
+        }
     }
 
     /// <summary>Сообщение о лицензии центра — администраторам.</summary>
@@ -125,12 +135,16 @@ public sealed class HubNotifier(
     {
         var (send, problem) = await ChannelAsync(channel, settings, cancellationToken);
         if (send is null)
+        {
             return new TestSendResult(0, 0, [], problem!);
+        }
 
         var recipients = (await repository.GetRecipientsAsync(cancellationToken))
             .Where(r => r.Channel == channel && r.Enabled != 0).ToList();
         if (recipients.Count == 0)
+        {
             return new TestSendResult(0, 0, [], "в этом канале нет включённых получателей — добавьте их ниже");
+        }
 
         var text = $"🔔 Пробное сообщение центра отчётов: канал «{ChannelNames.Title(channel)}» работает.";
         var errors = new List<string>();
@@ -138,7 +152,9 @@ public sealed class HubNotifier(
         {
             var result = await SendOneAsync(send, recipient.ChatId, text, cancellationToken);
             if (result.Outcome != DeliveryOutcome.Delivered)
+            {
                 errors.Add($"{recipient.Title} ({recipient.ChatId}): {result.Error}");
+            }
         }
         return new TestSendResult(recipients.Count - errors.Count, recipients.Count, errors, null!);
     }
@@ -152,7 +168,9 @@ public sealed class HubNotifier(
         var now = timeProvider.GetUtcNow();
         var dropped = await repository.DropStaleMessagesAsync(now - QueueLifetime, cancellationToken);
         if (dropped > 0)
+        {
             logger.LogWarning("Из очереди выброшено недоставленных сообщений: {Count}", dropped);
+        }
         var due = await repository.GetDueMessagesAsync(now, cancellationToken);
 
         var delivered = 0;
@@ -160,10 +178,14 @@ public sealed class HubNotifier(
         foreach (var message in due)
         {
             if (!senders.TryGetValue(message.ChannelCode, out var send))
+            {
                 senders[message.ChannelCode] = send = (await ChannelAsync(ChannelNames.Parse(message.ChannelCode), settings, cancellationToken)).Send;
+            }
             // A switched-off channel keeps its messages until they expire.
             if (send is null)
+            {
                 continue;
+            }
 
             var result = await SendOneAsync(send, message.ChatId, message.Text, cancellationToken);
             if (result.Outcome == DeliveryOutcome.RetryLater)
@@ -175,9 +197,13 @@ public sealed class HubNotifier(
 
             await repository.DeleteMessageAsync(message.Id, cancellationToken);
             if (result.Outcome == DeliveryOutcome.Delivered)
+            {
                 delivered++;
+            }
             else
+            {
                 logger.LogWarning("Сообщение из очереди получателю {Address} не доставлено и выброшено: {Error}", message.ChatId, result.Error);
+            }
         }
         return delivered;
     }
@@ -196,7 +222,9 @@ public sealed class HubNotifier(
         foreach (var group in recipients.GroupBy(r => r.Channel))
         {
             if (!ChannelWants(group.Key, kind, settings))
+            {
                 continue;
+            }
             var (send, problem) = await ChannelAsync(group.Key, settings, cancellationToken);
             if (send is null)
             {
@@ -208,7 +236,9 @@ public sealed class HubNotifier(
             {
                 var result = await SendOneAsync(send, recipient.ChatId, text, cancellationToken);
                 if (result.Outcome != DeliveryOutcome.RetryLater)
+                {
                     continue;
+                }
                 var now = timeProvider.GetUtcNow();
                 await repository.QueueMessageAsync(group.Key, recipient.ChatId, text, now, now + Pause(result, 1),
                     result.Error, cancellationToken);
@@ -244,27 +274,45 @@ public sealed class HubNotifier(
                 case HubChannel.Telegram:
                 {
                     var telegram = settings.Telegram;
-                    if (!telegram.Enabled) return (null, "канал выключен в настройках");
+                    if (!telegram.Enabled)
+                    {
+                        return (null, "канал выключен в настройках");
+                    }
                     var token = await SecretAsync(telegram.BotTokenSecretId, "Токен бота Telegram", cancellationToken);
-                    if (token is null) return (null, "токен бота Telegram не сохранён");
+                    if (token is null)
+                    {
+                        return (null, "токен бота Telegram не сохранён");
+                    }
                     return ((address, text, ct) => TelegramDelivery.SendAsync(transport, telegram.ApiBaseUrl,
                         telegram.ApiCertificateThumbprint, token, address, text, telegram.SendTimeout, logger, ct), null);
                 }
                 case HubChannel.Max:
                 {
                     var settingsMax = settings.Max;
-                    if (!settingsMax.Enabled) return (null, "канал выключен в настройках");
+                    if (!settingsMax.Enabled)
+                    {
+                        return (null, "канал выключен в настройках");
+                    }
                     var token = await SecretAsync(settingsMax.TokenSecretId, "Токен бота Max", cancellationToken);
-                    if (token is null) return (null, "токен бота Max не сохранён");
+                    if (token is null)
+                    {
+                        return (null, "токен бота Max не сохранён");
+                    }
                     return ((address, text, ct) => max.SendAsync(settingsMax.ApiBaseUrl, settingsMax.ApiCertificateThumbprint,
                         token, address, text, settingsMax.SendTimeout, ct), null);
                 }
                 default:
                 {
                     var email = settings.Email;
-                    if (!email.Enabled) return (null, "канал выключен в настройках");
+                    if (!email.Enabled)
+                    {
+                        return (null, "канал выключен в настройках");
+                    }
                     var options = email.ToOptions(await SecretAsync(email.PasswordSecretId, "Пароль почты", cancellationToken));
-                    if (SmtpMailSender.OptionsProblem(options) is { } problem) return (null, problem);
+                    if (SmtpMailSender.OptionsProblem(options) is { } problem)
+                    {
+                        return (null, problem);
+                    }
                     return ((address, text, ct) => mail.SendAsync(options, address,
                         SmtpMailSender.SubjectOf(text, "Центр отчётов"), text, ct), null);
                 }

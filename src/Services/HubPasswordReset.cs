@@ -52,7 +52,9 @@ public static class HubPasswordReset
         var hash = File.Exists(path) ? (await File.ReadAllTextAsync(path)).Trim() : null;
         var reset = !string.IsNullOrEmpty(hash);
         if (reset)
+        {
             administration = administration with { PasswordHash = hash };
+        }
 
         if (reset || string.IsNullOrEmpty(administration.RecoveryCodeHash))
         {
@@ -63,11 +65,15 @@ public static class HubPasswordReset
         }
 
         if (hash is null)
+        {
             return;
+        }
 
         File.Delete(path);
         if (reset)
+        {
             logger.Warning("Пароль администратора сменён сбросом с консоли, код восстановления заменён");
+        }
     }
 
     /// <summary>Reads a line without echo where the console allows it; redirected input is read as it is.</summary>
@@ -75,18 +81,24 @@ public static class HubPasswordReset
     {
         Console.Write(prompt);
         if (Console.IsInputRedirected)
+        {
             return Console.ReadLine();
+        }
 
         var typed = new StringBuilder();
         while (true)
         {
             var key = Console.ReadKey(intercept: true);
             if (key.Key == ConsoleKey.Enter)
+            {
                 break;
+            }
             if (key.Key == ConsoleKey.Backspace)
             {
                 if (typed.Length > 0)
+                {
                     typed.Length--;
+                }
             }
             else if (!char.IsControl(key.KeyChar))
             {

@@ -50,7 +50,9 @@ public sealed class HubTelegramBotWorker(
             }
 
             if (pause <= TimeSpan.Zero)
+            {
                 continue;
+            }
             try { await Task.Delay(pause, timeProvider, stoppingToken); }
             catch (OperationCanceledException) { break; }
         }

@@ -128,14 +128,22 @@ public sealed class HubUpdateChannel
             };
         }
         if (newer)
+        {
             logger.LogInformation("На сайте обновлений новая версия «{Product}»: {Version}", _product, manifest.Version);
+        }
     }
 
     /// <summary>Почему отсюда не ставится: место, отсутствие описания или его подпись.</summary>
     private string Refusal()
     {
-        if (_placeRefusal is not null) return _placeRefusal;
-        if (_manifest is null) return "описание новой версии ещё не получено с сайта";
+        if (_placeRefusal is not null)
+        {
+            return _placeRefusal;
+        }
+        if (_manifest is null)
+        {
+            return "описание новой версии ещё не получено с сайта";
+        }
         var signed = string.Join('\n', _product, _manifest.Version, _manifest.File, _manifest.Sha256);
         return _trust.Verify(signed, _manifest.Signature)
             ? "установщика новой версии в этой сборке центра нет"

@@ -56,7 +56,9 @@ public sealed partial class HubUpdates
         try
         {
             if (!force && Hub.Current.LastCheckedUtc is { } last && _timeProvider.GetUtcNow() - last < CheckEvery)
+            {
                 return;
+            }
             var now = _timeProvider.GetUtcNow();
             await Hub.CheckAsync(_source, now, _logger, cancellationToken);
             await Program.CheckAsync(_source, now, _logger, cancellationToken);
@@ -80,10 +82,19 @@ public sealed partial class HubUpdates
     internal static Version? ParseVersion(string? text)
     {
         var match = text is null ? Match.Empty : VersionPattern().Match(text);
-        if (!match.Success) return null;
+        if (!match.Success)
+        {
+            return null;
+        }
         var parts = match.Value.Split('.').Select(p => int.TryParse(p, out var n) ? n : -1).ToList();
-        if (parts.Any(p => p < 0)) return null;
-        while (parts.Count < 4) parts.Add(0);
+        if (parts.Any(p => p < 0))
+        {
+            return null;
+        }
+        while (parts.Count < 4)
+        {
+            parts.Add(0);
+        }
         return new Version(parts[0], parts[1], parts[2], parts[3]);
     }
 
@@ -94,7 +105,9 @@ public sealed partial class HubUpdates
     private static string? HubRefusal()
     {
         if (!OperatingSystem.IsWindows())
+        {
             return "центр работает не в Windows — новую версию ставят вручную";
+        }
         return WindowsServiceHelpers.IsWindowsService()
             ? null
             : "центр запущен не как служба Windows — новую версию ставят вручную";

@@ -20,7 +20,9 @@ public sealed class PassHandout(TimeProvider timeProvider)
         foreach (var (ticket, entry) in _waiting)
         {
             if (entry.Until <= now)
+            {
                 _waiting.TryRemove(ticket, out _);
+            }
         }
 
         var issued = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));

@@ -48,7 +48,9 @@ public sealed class PublicAccessService
         var seen = await GetAsync("address", cancellationToken);
         var text = seen.TryGetProperty("address", out var value) ? value.GetString() : null;
         if (!IPAddress.TryParse(text, out var address))
+        {
             throw new InvalidDataException($"Сервер проверки {_checkServer} не назвал адрес центра.");
+        }
 
         var answer = await GetAsync(
             $"check?address={Uri.EscapeDataString(address.ToString())}&port={port.ToString(CultureInfo.InvariantCulture)}",
@@ -86,7 +88,9 @@ public sealed class PublicAccessService
         }
 
         if (network.SecurePort > 0)
+        {
             await _certificates.RefreshAsync(network, cancellationToken);
+        }
         return check;
     }
 
@@ -94,7 +98,9 @@ public sealed class PublicAccessService
     public static async Task<PublicAccessState> GetStateAsync(HubNetworkSettings network, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(network.LastPublicAddress))
+        {
             return PublicAccessState.Unknown;
+        }
 
         var state = PublicAccessState.AddressOnly;
         foreach (var host in network.PublicHostNames.Where(name => !string.IsNullOrWhiteSpace(name)))
@@ -110,7 +116,9 @@ public sealed class PublicAccessService
             }
 
             if (!addresses.Any(address => address.ToString() == network.LastPublicAddress))
+            {
                 return PublicAccessState.Elsewhere;
+            }
             state = PublicAccessState.InNameServers;
         }
 
@@ -121,8 +129,10 @@ public sealed class PublicAccessService
     {
         using var response = await Client.GetAsync(new Uri(_checkServer, path), cancellationToken);
         if (!response.IsSuccessStatusCode)
+        {
             throw new HttpRequestException(
                 $"сервер проверки ответил HTTP {(int)response.StatusCode} на {_checkServer}{path}", null, response.StatusCode);
+        }
         return JsonSerializer.Deserialize<JsonElement>(await response.Content.ReadAsStringAsync(cancellationToken));
     }
 }

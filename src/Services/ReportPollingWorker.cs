@@ -77,36 +77,48 @@ public sealed class ReportPollingWorker(
                 alarm = _health.Failed(HubFormat.Explain(ex));
             }
             if (alarm is not null)
+            {
                 await notifier.AnnounceAsync(alarm, current, cancellationToken);
+            }
         }, cancellationToken);
 
         // Silence is judged only after a round that really looked at the storages: with the licence
         // stopped or no storage set, every client would look silent.
         if (result is { Problem: null })
+        {
             await StepAsync("Проверка молчащих клиентов", () => AlertSilenceAsync(current, cancellationToken), cancellationToken);
+        }
 
         var now = timeProvider.GetUtcNow();
         if (_purgedUtc is not { } purged || now - purged >= RetentionInterval)
+        {
             await StepAsync("Очистка старых отчётов", async () =>
             {
                 _purgedUtc = now;
                 var deleted = await repository.PurgeOldReportsAsync(current.ReportRetention, cancellationToken);
                 if (deleted > 0)
+                {
                     logger.LogInformation("Удалено отчётов старше {Days} дн.: {Count}", (int)current.ReportRetention.TotalDays, deleted);
+                }
             }, cancellationToken);
+        }
 
         if (_licenseCheckedUtc is not { } checkedAt || now - checkedAt >= LicenseInterval)
+        {
             await StepAsync("Предупреждения о лицензии", async () =>
             {
                 _licenseCheckedUtc = now;
                 await AlertLicenseAsync(current, cancellationToken);
             }, cancellationToken);
+        }
 
         await StepAsync("Тревога сторожа порта", async () =>
         {
             guard.Forget(current.Network.Guard);
             if (guard.TakeAlarm(current.Network.Guard) is { } alarm)
+            {
                 await notifier.AnnounceAsync(alarm, current, cancellationToken);
+            }
         }, cancellationToken);
 
         await StepAsync("Повтор неотправленных сообщений", () => notifier.RetryQueuedAsync(current, cancellationToken), cancellationToken);
@@ -117,7 +129,9 @@ public sealed class ReportPollingWorker(
     {
         var silent = await repository.TakeSilentClientsAsync(current.SilenceAlarm, cancellationToken);
         if (silent.Count > 0)
+        {
             await notifier.NotifyAboutSilenceAsync(silent, current, cancellationToken);
+        }
     }
 
     /// <summary>The end of the licence by its thresholds in days, and changes of its stage.</summary>
@@ -131,7 +145,9 @@ public sealed class ReportPollingWorker(
         }
 
         if (await license.TakeNoticeAsync(cancellationToken) is { } notice)
+        {
             await notifier.NotifyAboutLicenseAsync(notice, current, cancellationToken);
+        }
     }
 
     private async Task StepAsync(string what, Func<Task> step, CancellationToken cancellationToken)

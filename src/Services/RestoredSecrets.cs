@@ -27,7 +27,9 @@ public static class RestoredSecrets
     {
         var path = Path.Combine(paths.DataDirectory, FileName);
         if (!File.Exists(path))
+        {
             return;
+        }
 
         var values = JsonSerializer.Deserialize<Dictionary<string, string>>(await File.ReadAllTextAsync(path)) ?? [];
         foreach (var (id, value) in values)
@@ -54,7 +56,9 @@ public static class RestoredSecrets
         foreach (var id in ids)
         {
             if (await secrets.GetAsync(id, cancellationToken) is { } value)
+            {
                 values[id] = value;
+            }
         }
 
         return JsonSerializer.Serialize(values);

@@ -13,7 +13,9 @@ public sealed class HubJobsPageAttribute : Attribute, IAsyncPageFilter
     public Task OnPageHandlerExecutionAsync(PageHandlerExecutingContext context, PageHandlerExecutionDelegate next)
     {
         if (HubFeatures.For(context.HttpContext).ManagedJobs)
+        {
             return next();
+        }
         context.Result = new NotFoundResult();
         return Task.CompletedTask;
     }

@@ -45,7 +45,9 @@ public static class OverviewDigest
         }));
         var rest = silent.Where(m => frozen.All(g => g.Key != m.Machine.ClientKey)).ToList();
         if (rest.Count > 0)
+        {
             items.Add(new DigestItem { Kind = DigestItemKind.Silent, Key = "silent", Machines = rest });
+        }
 
         return new DigestView
         {
@@ -89,10 +91,14 @@ public static class OverviewDigest
     {
         var i = days.Count - 1;
         if (i >= 0 && days[i].State == DayState.None)
+        {
             i--;
+        }
         var streak = 0;
         for (; i >= 0 && days[i].State == state; i--)
+        {
             streak++;
+        }
         return streak;
     }
 

@@ -22,7 +22,9 @@ public static class JobValidator
             label + "два источника ложатся в одну папку архива.", "Duplicate archive root");
 
         foreach (var storage in job.AdditionalStorages.Prepend(job.Storage))
+        {
             CheckStorage(storage, label);
+        }
 
         CheckSchedule(job.Schedule, label);
         Check(job.Retention.KeepLastCount >= 1, label + "хранить нужно хотя бы одну копию.", "Retention.KeepLastCount < 1");
@@ -40,7 +42,10 @@ public static class JobValidator
             Check(!string.IsNullOrWhiteSpace(storage.RemoteRootPath), label + "не указана папка для копий.", "RemoteRootPath is empty");
             return;
         }
-        if (storage.Kind is StorageKind.HubDirect) return;
+        if (storage.Kind is StorageKind.HubDirect)
+        {
+            return;
+        }
         Check(!string.IsNullOrWhiteSpace(storage.Host), label + "не указан адрес хранилища.", "Storage host is empty");
         Check(storage.Port is >= 0 and <= 65535, label + $"порт {storage.Port} неверен.", "Storage port out of range");
         Check(storage.Kind != StorageKind.S3 || !string.IsNullOrWhiteSpace(storage.S3Bucket),
@@ -66,6 +71,9 @@ public static class JobValidator
 
     private static void Check(bool condition, string userMessage, string technicalDetails)
     {
-        if (!condition) throw new ConfigurationException(userMessage, technicalDetails);
+        if (!condition)
+        {
+            throw new ConfigurationException(userMessage, technicalDetails);
+        }
     }
 }

@@ -15,7 +15,10 @@ public static class ManagedJobRules
         ids.AddRange(job.AdditionalStorages.Select(storage => storage.PasswordSecretId));
         ids.Add(job.ArchivePasswordSecretId);
         ids.Add(job.Database?.PasswordSecretId);
-        if (job.OneC is { } onec) ids.AddRange(onec.Bases.Select(b => b.PasswordSecretId));
+        if (job.OneC is { } onec)
+        {
+            ids.AddRange(onec.Bases.Select(b => b.PasswordSecretId));
+        }
         return ids.OfType<string>();
     }
 
@@ -23,9 +26,13 @@ public static class ManagedJobRules
     public static string? Problem(BackupJob job)
     {
         if (job.Id == Guid.Empty)
+        {
             return $"Задание «{job.Name}» без идентификатора — компьютер не сможет отличить его от других. Сохраните задание заново.";
+        }
         if (!job.ManagedByHub)
+        {
             return $"Задание «{job.Name}» не помечено как задание центра.";
+        }
         return null;
     }
 
@@ -33,7 +40,9 @@ public static class ManagedJobRules
     public static string? Problem(IReadOnlyList<BackupJob> jobs)
     {
         if (jobs.Count > MaxJobs)
+        {
             return $"У компьютера {jobs.Count} заданий из центра — больше {MaxJobs} не рассылается.";
+        }
         var twice = jobs.GroupBy(job => job.Id).FirstOrDefault(group => group.Count() > 1);
         return twice is null
             ? null

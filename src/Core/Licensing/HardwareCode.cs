@@ -51,7 +51,10 @@ public static class HardwareCode
         {
             var bit = i * 5;
             var chunk = ((hash[bit / 8] << 8) | hash[bit / 8 + 1]) >> (11 - bit % 8) & 31;
-            if (i > 0 && i % 4 == 0) code.Append('-');
+            if (i > 0 && i % 4 == 0)
+            {
+                code.Append('-');
+            }
             code.Append(Alphabet[chunk]);
         }
         return code.ToString();

@@ -19,7 +19,9 @@ public static class LicenseKeyCodec
     public static LicenseKeyCheck Read(string? keyText, IReadOnlyList<string> keys)
     {
         if (Open(keyText, Prefix, keys, out var payload, out var signedBy) is { } problem)
+        {
             return new LicenseKeyCheck(null, problem, signedBy);
+        }
         try
         {
             var license = BackupJson.Deserialize<LicenseData>(Encoding.UTF8.GetString(payload));
@@ -47,10 +49,14 @@ public static class LicenseKeyCodec
         signedBy = null;
         var compact = Compact(text ?? string.Empty);
         if (compact.Length == 0)
+        {
             return "ключ пуст";
+        }
         var parts = compact.Split('.');
         if (!compact.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || parts.Length != 4)
+        {
             return $"текст не похож на ключ: ключ начинается с «{prefix}» и состоит из четырёх частей через точку — возможно, он скопирован не полностью";
+        }
         byte[] signature;
         try
         {
@@ -64,7 +70,9 @@ public static class LicenseKeyCodec
         var signer = parts[1].ToLowerInvariant();
         var key = keys.FirstOrDefault(k => string.Equals(KeyId(k), signer, StringComparison.Ordinal));
         if (key is null)
+        {
             return $"ключ подписан ключом «{signer}», которого нет среди ключей DralaRex в этой программе";
+        }
         signedBy = signer;
         using var ecdsa = ECDsa.Create();
         ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key), out _);

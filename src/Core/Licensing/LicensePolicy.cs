@@ -21,14 +21,22 @@ public static class LicensePolicy
     {
         var best = entitlements.OrderByDescending(e => e.ExpiresAtUtc ?? DateTimeOffset.MaxValue).FirstOrDefault();
         if (best is null)
+        {
             return new LicenseStanding { State = LicenseState.None };
+        }
         var trial = best.License?.Trial == true;
         if (best.ExpiresAtUtc is not { } expires)
+        {
             return new LicenseStanding { State = LicenseState.Licensed, CanWork = true, IsTrial = trial, Entitlement = best };
+        }
         if (clockMarkUtc is { } mark && now < mark - ClockTolerance)
+        {
             return new LicenseStanding { State = LicenseState.Expired, IsTrial = trial, ExpiresAtUtc = expires, ClockBehindOfUtc = mark, Entitlement = best };
+        }
         if (expires <= now)
+        {
             return new LicenseStanding { State = LicenseState.Expired, IsTrial = trial, ExpiresAtUtc = expires, Entitlement = best };
+        }
         return new LicenseStanding
         {
             State = expires - now <= ExpiringSoonWithin ? LicenseState.ExpiringSoon : LicenseState.Licensed,

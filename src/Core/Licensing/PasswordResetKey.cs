@@ -24,16 +24,24 @@ public sealed record PasswordResetKey
     {
         key = null;
         if (LicenseKeyCodec.Open(text, Prefix, keys, out var payload, out _) is { } problem)
+        {
             return problem;
+        }
         PasswordResetKey? value;
         try { value = BackupJson.Deserialize<PasswordResetKey>(Encoding.UTF8.GetString(payload)); }
         catch (Exception exception) when (exception is JsonException or NotSupportedException) { value = null; }
         if (value is null || value.Nonce.Length == 0)
+        {
             return "содержимое ключа сброса не читается";
+        }
         if (!centerCodes.Any(code => DeviceCode.AreSame(value.CenterCode, code)))
+        {
             return $"ключ сброса выдан для центра с кодом {value.CenterCode}, а код этого центра {string.Join(", ", centerCodes)}";
+        }
         if (value.ExpiresAtUtc <= now)
+        {
             return "срок ключа сброса кончился — попросите в DralaRex новый";
+        }
         key = value;
         return null;
     }

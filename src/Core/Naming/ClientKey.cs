@@ -10,7 +10,9 @@ public static class ClientKey
     public static string? Normalize(string? clientName)
     {
         if (string.IsNullOrWhiteSpace(clientName))
+        {
             return null;
+        }
         var words = clientName.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         return string.Join(' ', words).ToLowerInvariant();
     }

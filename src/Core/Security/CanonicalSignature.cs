@@ -26,7 +26,9 @@ internal static class CanonicalSignature
     public static bool Verify(byte[] data, string? signature, string? publicKey)
     {
         if (string.IsNullOrWhiteSpace(signature) || string.IsNullOrWhiteSpace(publicKey))
+        {
             return false;
+        }
         try
         {
             using var key = ImportKey(publicKey);

@@ -20,8 +20,10 @@ public static class SecretIds
     public static void EnsureNotInternal(string? secretId, string purpose)
     {
         if (IsInternal(secretId))
+        {
             throw new ConfigurationException(
                 "Это имя секрета занято самим центром — выберите другое.",
                 $"{purpose}: имя секрета «{secretId}» принадлежит центру (ключ центра сертификации, лицензия или вход администратора).");
+        }
     }
 }

@@ -20,7 +20,10 @@ public sealed class UpdateTrust
     /// <summary>Whether <paramref name="signature"/> (base64, SHA-256) over <paramref name="payload"/> is made by one of the keys.</summary>
     public bool Verify(string payload, string? signature)
     {
-        if (string.IsNullOrWhiteSpace(signature)) return false;
+        if (string.IsNullOrWhiteSpace(signature))
+        {
+            return false;
+        }
         byte[] data = Encoding.UTF8.GetBytes(payload), sign;
         try { sign = Convert.FromBase64String(signature.Trim()); }
         catch (FormatException) { return false; }
@@ -28,7 +31,10 @@ public sealed class UpdateTrust
         {
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key), out _);
-            if (ecdsa.VerifyData(data, sign, HashAlgorithmName.SHA256)) return true;
+            if (ecdsa.VerifyData(data, sign, HashAlgorithmName.SHA256))
+            {
+                return true;
+            }
         }
         return false;
     }

@@ -41,7 +41,10 @@ public class ZipArchiveWriter : IArchiveWriter
         await using (var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, _bufferSize))
         using (var zip = new ZipOutputStream(output, _bufferSize) { IsStreamOwner = false })
         {
-            if (_password is not null) zip.Password = _password;
+            if (_password is not null)
+            {
+                zip.Password = _password;
+            }
             await foreach (var file in files.WithCancellation(cancellationToken))
             {
                 FileStream input;
@@ -60,7 +63,10 @@ public class ZipArchiveWriter : IArchiveWriter
                     {
                         DateTime = DateTime.SpecifyKind(file.LastWriteTimeUtc, DateTimeKind.Utc).ToLocalTime(),
                     };
-                    if (_password is not null) entry.AESKeySize = 256;
+                    if (_password is not null)
+                    {
+                        entry.AESKeySize = 256;
+                    }
                     zip.PutNextEntry(entry);
                     int read;
                     while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)

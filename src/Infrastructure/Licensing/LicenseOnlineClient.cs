@@ -50,9 +50,11 @@ public sealed class LicenseOnlineClient : ILicenseOnlineService, IDisposable
             using var response = await _http.PostAsync(address, content, cancellationToken);
             text = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
+            {
                 throw new LicenseOnlineException(Message(text) is { } refusal
                     ? $"сервис лицензий отказал: {refusal}"
                     : $"сервис лицензий ответил ошибкой HTTP {(int)response.StatusCode}");
+            }
         }
         catch (HttpRequestException exception)
         {

@@ -43,16 +43,22 @@ public sealed class SystemHardwareFacts : IHardwareFacts
     private static string? LinuxDiskSerial()
     {
         if (!Directory.Exists("/sys/block"))
+        {
             return null;
+        }
         foreach (var disk in Directory.GetDirectories("/sys/block").Order(StringComparer.Ordinal))
         {
             if (VirtualDisks.Any(prefix => Path.GetFileName(disk).StartsWith(prefix, StringComparison.Ordinal)))
+            {
                 continue;
+            }
             var serial = new[] { "device/serial", "serial", "device/wwid" }
                 .Select(name => File(Path.Combine(disk, name))?.Trim())
                 .FirstOrDefault(value => !string.IsNullOrEmpty(value));
             if (serial is not null)
+            {
                 return serial;
+            }
         }
         return null;
     }
@@ -65,12 +71,18 @@ public sealed class SystemHardwareFacts : IHardwareFacts
     private static string? WindowsBoard()
     {
         if (!OperatingSystem.IsWindows())
+        {
             return null;
+        }
         using var bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
         var parts = new List<string>();
         foreach (var name in new[] { "BaseBoardManufacturer", "BaseBoardProduct", "SystemProductName" })
+        {
             if (bios?.GetValue(name) is string value && !string.IsNullOrWhiteSpace(value))
+            {
                 parts.Add(value);
+            }
+        }
         return parts.Count == 0 ? null : string.Join(" ", parts);
     }
 

@@ -66,7 +66,10 @@ public sealed class TelegramTransport(ILogger<TelegramTransport> logger) : IDisp
 
     public void Dispose()
     {
-        foreach (var client in _clients.Values) client.Dispose();
+        foreach (var client in _clients.Values)
+        {
+            client.Dispose();
+        }
     }
 
     /// <summary>Bot API answer: <c>{"ok", "result", "description", "error_code"}</c>; anything else is a refusal with the HTTP code.</summary>
@@ -99,7 +102,9 @@ public sealed class TelegramTransport(ILogger<TelegramTransport> logger) : IDisp
     {
         var handler = new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(10) };
         if (pin.Length > 0)
+        {
             handler.SslOptions.RemoteCertificateValidationCallback = (_, certificate, chain, errors) => Accept(certificate, chain, errors, pin);
+        }
         return new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
     }
 
@@ -109,7 +114,10 @@ public sealed class TelegramTransport(ILogger<TelegramTransport> logger) : IDisp
     /// </summary>
     private bool Accept(X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors, string pin)
     {
-        if (errors == SslPolicyErrors.None) return true;
+        if (errors == SslPolicyErrors.None)
+        {
+            return true;
+        }
         if (certificate is null || (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
         {
             logger.LogError("Сертификат сервера Telegram не принят: {Errors}", errors);
@@ -117,7 +125,10 @@ public sealed class TelegramTransport(ILogger<TelegramTransport> logger) : IDisp
         }
         var thumbprints = (chain?.ChainElements.Select(e => (X509Certificate)e.Certificate) ?? []).Prepend(certificate)
             .Select(CertificateThumbprint.Compute).ToList();
-        if (thumbprints.Any(actual => CertificateThumbprint.Matches(pin, actual))) return true;
+        if (thumbprints.Any(actual => CertificateThumbprint.Matches(pin, actual)))
+        {
+            return true;
+        }
         logger.LogError("Сертификат сервера Telegram не принят: ожидался отпечаток {Expected}, получены {Actual} ({Errors})",
             CertificateThumbprint.ForDisplay(pin), string.Join(", ", thumbprints.Select(CertificateThumbprint.ForDisplay)), errors);
         return false;

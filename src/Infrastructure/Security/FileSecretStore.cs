@@ -45,7 +45,9 @@ public sealed class FileSecretStore : ISecretStore
             return null;
         }
         if (content.Length < NonceSize + TagSize)
+        {
             throw new CryptographicException($"Файл секрета «{secretId}» повреждён: {content.Length} байт.");
+        }
         var plain = new byte[content.Length - NonceSize - TagSize];
         using (var aes = new AesGcm(_key.Value, TagSize))
             aes.Decrypt(content.AsSpan(0, NonceSize), content.AsSpan(NonceSize + TagSize), content.AsSpan(NonceSize, TagSize),
@@ -120,7 +122,9 @@ public sealed class FileSecretStore : ISecretStore
         }
         var key = File.ReadAllBytes(path);
         if (key.Length != 32)
+        {
             throw new CryptographicException($"Ключ хранилища секретов {path} повреждён: {key.Length} байт вместо 32.");
+        }
         return key;
     }
 
@@ -138,7 +142,10 @@ public sealed class FileSecretStore : ISecretStore
                 : UnixFileMode.UserRead | UnixFileMode.UserWrite);
             return;
         }
-        if (!folder) return;
+        if (!folder)
+        {
+            return;
+        }
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         foreach (var account in new[]

@@ -26,7 +26,9 @@ internal sealed class FtpStorageProvider : StorageProviderBase
             ConnectTimeout = 15000,
         });
         if (tls)
+        {
             _client.ValidateCertificate += (_, e) => e.Accept = AcceptCertificate(e.Certificate, e.PolicyErrors);
+        }
     }
 
     protected override Task ConnectAsync(CancellationToken cancellationToken) => _client.Connect(cancellationToken);
@@ -35,7 +37,9 @@ internal sealed class FtpStorageProvider : StorageProviderBase
     {
         await ReadyAsync(cancellationToken);
         if (!await _client.DirectoryExists(folder, cancellationToken))
+        {
             return [];
+        }
         return (await _client.GetListing(folder, cancellationToken))
             .Where(item => item.Type == FtpObjectType.File)
             .Select(item => new RemoteFileInfo
@@ -73,7 +77,9 @@ internal sealed class FtpStorageProvider : StorageProviderBase
         var status = await _client.UploadStream(source, RemotePath.Normalize(remotePath), FtpRemoteExists.Overwrite, true,
             progress is null ? null : new BytesProgress<FtpProgress>(progress, p => p.TransferredBytes), cancellationToken);
         if (status == FtpStatus.Failed)
+        {
             throw new IOException($"сервер не принял файл «{remotePath}»");
+        }
     }
 
     public override async Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress = null, CancellationToken cancellationToken = default)
@@ -81,21 +87,27 @@ internal sealed class FtpStorageProvider : StorageProviderBase
         await ReadyAsync(cancellationToken);
         if (!await _client.DownloadStream(destination, RemotePath.Normalize(remotePath), 0,
                 progress is null ? null : new BytesProgress<FtpProgress>(progress, p => p.TransferredBytes), cancellationToken))
+        {
             throw new IOException($"файл «{remotePath}» не прочитан с сервера");
+        }
     }
 
     public override async Task DeleteFileAsync(string path, CancellationToken cancellationToken)
     {
         await ReadyAsync(cancellationToken);
         if (await _client.FileExists(RemotePath.Normalize(path), cancellationToken))
+        {
             await _client.DeleteFile(RemotePath.Normalize(path), cancellationToken);
+        }
     }
 
     public override async Task RenameAsync(string from, string to, CancellationToken cancellationToken)
     {
         await ReadyAsync(cancellationToken);
         if (!await _client.MoveFile(RemotePath.Normalize(from), RemotePath.Normalize(to), FtpRemoteExists.Overwrite, cancellationToken))
+        {
             throw new IOException($"файл «{from}» не переименован в «{to}»");
+        }
     }
 
     protected override (ErrorCategory, string)? ExplainProtocol(Exception ex) => ex switch

@@ -74,7 +74,9 @@ internal sealed class LocalStorageProvider(StorageTarget target, string root, IL
     {
         await ReadyAsync(cancellationToken);
         if (File.Exists(Local(path)))
+        {
             File.Delete(Local(path));
+        }
     }
 
     public override async Task RenameAsync(string from, string to, CancellationToken cancellationToken)
@@ -92,9 +94,13 @@ internal sealed class LocalStorageProvider(StorageTarget target, string root, IL
     {
         var parts = RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (root.Length > 0)
+        {
             return Path.Combine([root, .. parts]);
+        }
         if (!OperatingSystem.IsWindows())
+        {
             return "/" + string.Join('/', parts);
+        }
         // Windows: "/D:/a" is D:\a, any other absolute path is a UNC path "\\server\share\a".
         return parts.Length > 0 && parts[0].EndsWith(':')
             ? parts[0] + "\\" + string.Join('\\', parts[1..])

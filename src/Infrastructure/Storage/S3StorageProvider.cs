@@ -34,20 +34,26 @@ internal sealed class S3StorageProvider : StorageProviderBase
             MaxErrorRetry = 1,
         };
         if (target.TrustAnyCertificate || !string.IsNullOrWhiteSpace(target.TlsCertificateThumbprint))
+        {
             config.HttpClientFactory = new PinnedClients(this);
+        }
         _client = new AmazonS3Client(new BasicAWSCredentials(target.Username, password), config);
         // The copy source of a rename goes with plain '/' (S3 takes both forms; some compatibles only this one).
         _client.BeforeRequestEvent += (_, e) =>
         {
             if (e is WebServiceRequestEventArgs { Headers: var headers } && headers.TryGetValue("x-amz-copy-source", out var source))
+            {
                 headers["x-amz-copy-source"] = source.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase);
+            }
         };
     }
 
     protected override async Task ConnectAsync(CancellationToken cancellationToken)
     {
         if (_bucket.Length == 0)
+        {
             throw new BackupManagerException(ErrorCategory.Validation, "не указан бакет S3", "S3Bucket is empty");
+        }
         await _client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = _bucket, MaxKeys = 1 }, cancellationToken);
     }
 
@@ -55,6 +61,7 @@ internal sealed class S3StorageProvider : StorageProviderBase
     {
         var files = new List<RemoteFileInfo>();
         await foreach (var page in ListAsync(folder, cancellationToken))
+        {
             files.AddRange((page.S3Objects ?? []).Where(item => !item.Key.EndsWith('/')).Select(item => new RemoteFileInfo
             {
                 Name = RemotePath.GetFileName(item.Key),
@@ -62,6 +69,7 @@ internal sealed class S3StorageProvider : StorageProviderBase
                 SizeBytes = item.Size ?? 0,
                 ModifiedUtc = item.LastModified is { } modified ? new DateTimeOffset(modified.ToUniversalTime()) : null,
             }));
+        }
         return files;
     }
 
@@ -69,7 +77,9 @@ internal sealed class S3StorageProvider : StorageProviderBase
     {
         var directories = new List<string>();
         await foreach (var page in ListAsync(folder, cancellationToken))
+        {
             directories.AddRange((page.CommonPrefixes ?? []).Select(RemotePath.Normalize));
+        }
         return directories;
     }
 
@@ -84,10 +94,12 @@ internal sealed class S3StorageProvider : StorageProviderBase
     public override async Task EnsureDirectoryAsync(string path, CancellationToken cancellationToken)
     {
         if (!await DirectoryExistsAsync(path, cancellationToken))
+        {
             await _client.PutObjectAsync(new PutObjectRequest
             {
                 BucketName = _bucket, Key = Prefix(path), InputStream = new MemoryStream(), UseChunkEncoding = false,
             }, cancellationToken);
+        }
     }
 
     public override async Task<RemoteFileInfo?> GetFileInfoAsync(string path, CancellationToken cancellationToken)
@@ -119,7 +131,9 @@ internal sealed class S3StorageProvider : StorageProviderBase
         };
         request.Headers.ContentLength = length;
         if (progress is not null)
+        {
             request.StreamTransferProgress += (_, e) => progress.Report(e.TransferredBytes);
+        }
         await _client.PutObjectAsync(request, cancellationToken);
     }
 

@@ -30,7 +30,9 @@ internal sealed class SftpStorageProvider : StorageProviderBase
                     : $"ключ SSH сервера {actual} не тот, что запомнен ({Target.SshHostKeyFingerprint}): сервер переустановили или подменили";
             e.CanTrust = IdentityProblem is null;
             if (IdentityProblem is not null)
+            {
                 Logger.LogWarning("Ключ SSH хранилища {Host} не принят: {Problem}", Target.Host, IdentityProblem);
+            }
         };
     }
 
@@ -43,8 +45,12 @@ internal sealed class SftpStorageProvider : StorageProviderBase
         try
         {
             await foreach (var entry in _client.ListDirectoryAsync(RemotePath.Normalize(folder), cancellationToken))
+            {
                 if (entry.IsRegularFile)
+                {
                     files.Add(Describe(folder, entry.Name, entry.Attributes));
+                }
+            }
         }
         catch (SftpPathNotFoundException)
         {
@@ -58,8 +64,12 @@ internal sealed class SftpStorageProvider : StorageProviderBase
         await ReadyAsync(cancellationToken);
         var directories = new List<string>();
         await foreach (var entry in _client.ListDirectoryAsync(RemotePath.Normalize(folder), cancellationToken))
+        {
             if (entry.IsDirectory && entry.Name is not ("." or ".."))
+            {
                 directories.Add(RemotePath.Combine(folder, entry.Name));
+            }
+        }
         return directories;
     }
 
@@ -75,7 +85,9 @@ internal sealed class SftpStorageProvider : StorageProviderBase
         foreach (var current in FoldersDownTo(path))
         {
             if (await AttributesAsync(current, cancellationToken) is null)
+            {
                 await _client.CreateDirectoryAsync(current, cancellationToken);
+            }
         }
     }
 
@@ -132,7 +144,9 @@ internal sealed class SftpStorageProvider : StorageProviderBase
     public override ValueTask DisposeAsync()
     {
         if (_client.IsConnected)
+        {
             _client.Disconnect();
+        }
         _client.Dispose();
         return ValueTask.CompletedTask;
     }

@@ -73,7 +73,9 @@ internal sealed class SmbStorageProvider : StorageProviderBase
         await ReadyAsync(cancellationToken);
         var status = Open(Local(path), AccessMask.GENERIC_READ, CreateDisposition.FILE_OPEN, CreateOptions.FILE_DIRECTORY_FILE, out var handle);
         if (status == NTStatus.STATUS_SUCCESS)
+        {
             Store.CloseFile(handle);
+        }
         return status == NTStatus.STATUS_SUCCESS;
     }
 
@@ -83,7 +85,9 @@ internal sealed class SmbStorageProvider : StorageProviderBase
         foreach (var current in FoldersDownTo(path))
         {
             if (Local(current).Length == 0)
+            {
                 continue;
+            }
             Check(Open(Local(current), AccessMask.GENERIC_READ, CreateDisposition.FILE_OPEN_IF, CreateOptions.FILE_DIRECTORY_FILE, out var handle), current);
             Store.CloseFile(handle);
         }
@@ -124,7 +128,9 @@ internal sealed class SmbStorageProvider : StorageProviderBase
             {
                 var status = Store.ReadFile(out var data, handle, offset, (int)Math.Min(Chunk, Store.MaxReadSize));
                 if (status == NTStatus.STATUS_END_OF_FILE || status == NTStatus.STATUS_SUCCESS && data.Length == 0)
+                {
                     break;
+                }
                 Check(status, remotePath);
                 await destination.WriteAsync(data, cancellationToken);
                 offset += data.Length;
@@ -142,7 +148,9 @@ internal sealed class SmbStorageProvider : StorageProviderBase
         await ReadyAsync(cancellationToken);
         var status = Open(Local(path), AccessMask.DELETE, CreateDisposition.FILE_OPEN, CreateOptions.FILE_NON_DIRECTORY_FILE, out var handle);
         if (status is NTStatus.STATUS_OBJECT_NAME_NOT_FOUND or NTStatus.STATUS_OBJECT_PATH_NOT_FOUND)
+        {
             return;
+        }
         Check(status, path);
         try
         {
@@ -172,7 +180,9 @@ internal sealed class SmbStorageProvider : StorageProviderBase
     public override async ValueTask DisposeAsync()
     {
         if (_session is not null)
+        {
             await _session.DisposeAsync();
+        }
     }
 
     /// <summary>The path inside the share, backslash-separated, "" for the share itself.</summary>
@@ -192,13 +202,17 @@ internal sealed class SmbStorageProvider : StorageProviderBase
     {
         var status = Open(Local(folder), AccessMask.GENERIC_READ, CreateDisposition.FILE_OPEN, CreateOptions.FILE_DIRECTORY_FILE, out var handle);
         if (status is NTStatus.STATUS_OBJECT_NAME_NOT_FOUND or NTStatus.STATUS_OBJECT_PATH_NOT_FOUND)
+        {
             return null;
+        }
         Check(status, folder);
         try
         {
             status = Store.QueryDirectory(out var entries, handle, "*", FileInformationClass.FileDirectoryInformation);
             if (status != NTStatus.STATUS_NO_MORE_FILES)
+            {
                 Check(status, folder);
+            }
             return entries.OfType<FileDirectoryInformation>().Where(entry => entry.FileName is not ("." or "..")).ToList();
         }
         finally
@@ -210,8 +224,10 @@ internal sealed class SmbStorageProvider : StorageProviderBase
     private static void Check(NTStatus status, string path)
     {
         if (status != NTStatus.STATUS_SUCCESS)
+        {
             throw status is NTStatus.STATUS_ACCESS_DENIED
                 ? new UnauthorizedAccessException($"«{path}»: сервер SMB запретил доступ")
                 : new IOException($"«{path}»: сервер SMB ответил {status}");
+        }
     }
 }

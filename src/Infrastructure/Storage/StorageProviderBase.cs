@@ -63,7 +63,9 @@ internal abstract class StorageProviderBase : IStorageProvider
     protected async Task ReadyAsync(CancellationToken cancellationToken)
     {
         if (_connected)
+        {
             return;
+        }
         try
         {
             await ConnectAsync(cancellationToken);
@@ -106,7 +108,9 @@ internal abstract class StorageProviderBase : IStorageProvider
             && await Step($"Папка {folder}", async () =>
             {
                 if (await DirectoryExistsAsync(folder, cancellationToken))
+                {
                     return "есть";
+                }
                 await EnsureDirectoryAsync(folder, cancellationToken);
                 return "не было — создана";
             })
@@ -127,11 +131,13 @@ internal abstract class StorageProviderBase : IStorageProvider
             });
 
         if (written)
+        {
             passed &= await Step("Удаление пробного файла", async () =>
             {
                 await DeleteFileAsync(probe, cancellationToken);
                 return null;
             });
+        }
 
         return new ConnectionTestResult
         {
@@ -180,22 +186,32 @@ internal abstract class StorageProviderBase : IStorageProvider
     protected bool AcceptCertificate(X509Certificate? certificate, SslPolicyErrors errors)
     {
         if (Target.TrustAnyCertificate)
+        {
             return true;
+        }
         if (certificate is null)
+        {
             IdentityProblem = "сервер не предъявил сертификат";
+        }
         else if (!string.IsNullOrWhiteSpace(Target.TlsCertificateThumbprint))
+        {
             IdentityProblem = CertificateThumbprint.Matches(Target.TlsCertificateThumbprint, CertificateThumbprint.Compute(certificate))
                 ? null
                 : "сертификат сервера не тот, что запомнен («Доверять серверу»): его подменили или сервер выпустил новый";
+        }
         else
+        {
             IdentityProblem = errors == SslPolicyErrors.None
                 ? null
                 : (errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)
                       ? "имя в сертификате сервера не совпадает с адресом"
                       : "сертификат сервера выпущен не признанным центром (или самим сервером)")
                   + ": нажмите «Доверять серверу», чтобы запомнить его";
+        }
         if (IdentityProblem is not null)
+        {
             Logger.LogWarning("Сертификат хранилища {Host} не принят: {Problem}", Target.Host, IdentityProblem);
+        }
         return IdentityProblem is null;
     }
 
@@ -211,7 +227,9 @@ internal abstract class StorageProviderBase : IStorageProvider
             ? new UriBuilder(host)
             : new UriBuilder(target.Port == 80 ? "http" : "https", host, target.Port > 0 ? target.Port : -1);
         if (builder.Uri.IsDefaultPort && target.Port is > 0 and not (80 or 443))
+        {
             builder.Port = target.Port;
+        }
         builder.Path = builder.Path.TrimEnd('/') + "/";
         return builder.Uri;
     }
@@ -221,7 +239,9 @@ internal abstract class StorageProviderBase : IStorageProvider
     {
         var current = "/";
         foreach (var part in RemotePath.Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
             yield return current = RemotePath.Combine(current, part);
+        }
     }
 
     /// <summary>Copies a stream, reporting the bytes so far.</summary>

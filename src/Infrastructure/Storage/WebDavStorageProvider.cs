@@ -68,7 +68,9 @@ internal sealed class WebDavStorageProvider : StorageProviderBase
             using var response = await SendAsync(new HttpMethod("MKCOL"), current + "/", null, cancellationToken);
             // 405: the folder is already there.
             if (response.StatusCode != HttpStatusCode.MethodNotAllowed)
+            {
                 response.EnsureSuccessStatusCode();
+            }
         }
     }
 
@@ -107,7 +109,9 @@ internal sealed class WebDavStorageProvider : StorageProviderBase
         await ReadyAsync(cancellationToken);
         using var response = await SendAsync(HttpMethod.Delete, path, null, cancellationToken);
         if (response.StatusCode != HttpStatusCode.NotFound)
+        {
             response.EnsureSuccessStatusCode();
+        }
     }
 
     public override async Task RenameAsync(string from, string to, CancellationToken cancellationToken)
@@ -150,7 +154,9 @@ internal sealed class WebDavStorageProvider : StorageProviderBase
     {
         using var response = await SendAsync(Propfind, path, depth, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
+        {
             return null;
+        }
         response.EnsureSuccessStatusCode();
         var document = XDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
         var basePath = Uri.UnescapeDataString(_base.AbsolutePath);

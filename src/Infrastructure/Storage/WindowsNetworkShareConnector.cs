@@ -18,16 +18,20 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         {
             var parts = uncPath.Split('\\', '/').Where(part => part.Length > 0).ToArray();
             if (parts.Length < 2)
+            {
                 throw new BackupManagerException(ErrorCategory.Validation,
                     $"«{uncPath}» — не сетевая папка: нужен вид \\\\сервер\\папка", "Not a UNC path: " + uncPath);
+            }
 
             var client = new SMB2Client();
             var connected = IPAddress.TryParse(parts[0], out var address)
                 ? client.Connect(address, SMBTransportType.DirectTCPTransport)
                 : client.Connect(parts[0], SMBTransportType.DirectTCPTransport);
             if (!connected)
+            {
                 throw new BackupManagerException(ErrorCategory.Network,
                     $"сервер «{parts[0]}» не отвечает по SMB (порт 445)", "SMB2Client.Connect failed: " + parts[0]);
+            }
             try
             {
                 // "DOMAIN\user" and "user@domain" carry the domain; no user logs in as a guest.
@@ -50,7 +54,9 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
     private static void Check(NTStatus status, string share)
     {
         if (status == NTStatus.STATUS_SUCCESS)
+        {
             return;
+        }
         var (category, text) = status switch
         {
             NTStatus.STATUS_LOGON_FAILURE or NTStatus.STATUS_WRONG_PASSWORD =>

@@ -24,9 +24,11 @@ public sealed class HttpUpdateSource : IUpdateSource
     {
         using var response = await Client.GetAsync(new Uri(_baseAddress, Uri.EscapeDataString(product) + ".json"), cancellationToken);
         if (!response.IsSuccessStatusCode)
+        {
             throw new HttpRequestException(
                 $"сайт обновлений ответил HTTP {(int)response.StatusCode} ({response.ReasonPhrase}) на {_baseAddress}{product}.json",
                 null, response.StatusCode);
+        }
         return await response.Content.ReadAsStringAsync(cancellationToken);
     }
 }

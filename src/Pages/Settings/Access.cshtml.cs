@@ -43,14 +43,18 @@ public sealed class AccessModel(
         Blocked = guard.Blocked();
         Passes = (await authority.GetPassesAsync(cancellationToken)).Where(p => p.RevokedAtUtc is null).ToList();
         if (!string.IsNullOrEmpty(pass))
+        {
             Response.Headers["Refresh"] = "0; url=" + Url.Page("/Settings/Access", "Pass", new { ticket = pass });
+        }
     }
 
     /// <summary>The .p12 of a pass just issued, once.</summary>
     public IActionResult OnGetPass(string? ticket)
     {
         if (handout.Take(ticket) is { } pass)
+        {
             return File(pass.Content, "application/x-pkcs12", pass.FileName);
+        }
         Say("Файл пропуска уже скачан или устарел: выпустите пропуск заново.", "warn");
         return RedirectToPage();
     }
@@ -92,7 +96,9 @@ public sealed class AccessModel(
         try
         {
             if (network.SecurePort > 0)
+            {
                 await serverCertificate.RefreshAsync(network, cancellationToken);
+            }
             Say(names.Count == 0 ? "Дополнительных адресов нет: в сертификате IP-адреса центра." : $"Адреса в сертификате: {string.Join(", ", names)}.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -111,10 +117,14 @@ public sealed class AccessModel(
         {
             var check = await publicAccess.RefreshAsync(cancellationToken);
             if (check.Reachable)
+            {
                 Say($"Внешний адрес центра — {check.Address}, порт {check.Port} открыт снаружи.");
+            }
             else
+            {
                 Say($"Внешний адрес центра — {check.Address}, но порт {check.Port} снаружи не отвечает: "
                     + "откройте его на маршрутизаторе.", "warn");
+            }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -187,18 +197,26 @@ public sealed class AccessModel(
     public IActionResult OnPostRelease(string address)
     {
         if (guard.Release(address))
+        {
             Say($"Запрет с адреса {address} снят.");
+        }
         else
+        {
             Say($"Адрес {address} уже не заперт.", "warn");
+        }
         return RedirectToPage();
     }
 
     public async Task<IActionResult> OnPostRevokeAsync(string thumbprint, CancellationToken cancellationToken)
     {
         if (await authority.RevokeAsync(thumbprint, cancellationToken))
+        {
             Say("Пропуск отозван: по нему больше не пустят.");
+        }
         else
+        {
             Say("Этот пропуск уже отозван.", "warn");
+        }
         return RedirectToPage();
     }
 
@@ -233,11 +251,17 @@ public sealed class AccessModel(
     {
         var hub = await settings.GetAsync(cancellationToken);
         if (!AdminPassword.Verify(hub.Administration, hub.Administration.Login, current))
+        {
             Say("Текущий пароль не подходит.", "bad");
+        }
         else if ((password ?? string.Empty).Length < 8)
+        {
             Say("Новый пароль короче восьми знаков.", "bad");
+        }
         else if (!string.Equals(password, repeat, StringComparison.Ordinal))
+        {
             Say("Новый пароль и повтор не совпали.", "bad");
+        }
         else
         {
             await settings.SaveAsync(hub with { Administration = AdminPassword.WithPassword(hub.Administration, password) },
