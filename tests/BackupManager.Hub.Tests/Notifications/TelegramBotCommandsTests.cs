@@ -1,4 +1,5 @@
 using BackupManager.Core.Model;
+using BackupManager.Hub.Notifications;
 using BackupManager.Hub.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -33,5 +34,6 @@ public sealed class TelegramBotCommandsTests
         Assert.Equal(BotTexts.NotConnected("777"), answers[1]);
         var stranger = (await hub.Bots.GetChatsAsync(CancellationToken.None)).Single(c => c.ChatId == "777");
         Assert.Equal(("Пётр", "/help"), (stranger.Title, stranger.LastText));
+        Assert.Equal("4", await hub.Bots.GetCursorAsync(HubChannel.Telegram, CancellationToken.None));
     }
 }

@@ -31,7 +31,10 @@ public sealed class SignInTests
     {
         // A console reset (--reset-password) left for the next start wins over MIBETRO_PASSWORD.
         var paths = new HubPaths(Directory.CreateTempSubdirectory("hub-app-").FullName).EnsureCreated();
-        File.WriteAllText(Path.Combine(paths.ConfigDirectory, "password-reset.txt"), AdminPassword.Hash("console-password-1"));
+        var input = Console.In;
+        Console.SetIn(new StringReader("console-password-1\nconsole-password-1\n"));
+        Assert.Equal(0, HubPasswordReset.RunConsole(paths));
+        Console.SetIn(input);
         await using var hub = new HubApp(paths.DataDirectory);
 
         var (client, location) = await hub.SignedInAsync("console-password-1");

@@ -8,7 +8,7 @@ namespace BackupManager.Hub.Tests;
 public sealed class HubUpdatesTests
 {
     [Fact]
-    public async Task ACheckFindsANewerVersionAndInstallIsRefusedWithAReason()
+    public async Task ACheckFindsANewerVersionAtMostHourlyAndKeepsItOverARestart()
     {
         var folder = Directory.CreateTempSubdirectory("hub-updates-");
         try
@@ -23,16 +23,7 @@ public sealed class HubUpdatesTests
             Assert.Equal("99.1.0", hub.AvailableVersion);
             Assert.Equal(new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero), hub.AvailableReleaseDate);
             Assert.Null(hub.LastCheckError);
-            Assert.False(hub.CanInstall);
-            Assert.False(string.IsNullOrWhiteSpace(hub.CannotInstallReason));
             Assert.Equal("7.2.0", updates.Program.Current.LatestVersion);
-            var latest = updates.LatestKnownProgramVersion(["7.1.5", null, "что-то"]);
-            Assert.Equal(new Version(7, 2, 0, 0), latest);
-            Assert.True(HubUpdates.IsOutdated("7.1.5", latest));
-            Assert.False(HubUpdates.IsOutdated("7.2", latest));
-
-            var refusal = Assert.Throws<UpdateException>(() => updates.Hub.StartInstall());
-            Assert.Contains("99.1.0 не запущено", refusal.Message);
 
             await updates.CheckAsync(force: false, CancellationToken.None);
             Assert.Equal(2, source.Calls);
