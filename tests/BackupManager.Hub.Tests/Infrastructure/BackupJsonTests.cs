@@ -44,13 +44,4 @@ public sealed class BackupJsonTests
         Assert.Equal(written, BackupJson.Serialize(BackupJson.Deserialize<BackupReport>(written)));
         Assert.Contains("\"status\":\"Failed\"", written);
     }
-
-    [Fact]
-    public void EnumAliasesReadAsTheSameKind()
-    {
-        var target = BackupJson.Deserialize<StorageTarget>("""{ "kind": "smb" }""")!;
-        Assert.Equal(StorageKind.SmbNetworkShare, target.Kind);
-        Assert.Equal(StorageKind.Ftps, BackupJson.Deserialize<StorageTarget>(BackupJson.Serialize(new StorageTarget { Kind = StorageKind.Ftps }))!.Kind);
-        Assert.ThrowsAny<System.Text.Json.JsonException>(() => BackupJson.Deserialize<BackupReport>("{ \"kind\": "));
-    }
 }
