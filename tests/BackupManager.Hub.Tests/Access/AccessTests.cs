@@ -16,7 +16,7 @@ public sealed class AccessTests : IDisposable
     private FileSecretStore Secrets() => new(new HubAppPaths(_paths), NullLogger<FileSecretStore>.Instance);
 
     [Fact]
-    public async Task Direct_access_refuses_a_wrong_code_and_keeps_its_certificate()
+    public async Task DirectAccessRefusesAWrongCodeAndKeepsItsCertificate()
     {
         var access = new HubDirectAccess(_paths, Secrets(), TimeProvider.System, NullLogger<HubDirectAccess>.Instance);
         await access.WarmUpAsync();
