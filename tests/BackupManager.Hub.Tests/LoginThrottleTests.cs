@@ -13,7 +13,10 @@ public sealed class LoginThrottleTests
 
         for (var round = 0; round < 8; round++)
         {
-            for (var i = 0; i < LoginThrottle.AllowedAttempts; i++) throttle.RegisterFailure("a");
+            for (var i = 0; i < LoginThrottle.AllowedAttempts; i++)
+            {
+                throttle.RegisterFailure("a");
+            }
             pauses.Add(throttle.GetPause("a").TotalMinutes);
             clock.Now += throttle.GetPause("a");
         }

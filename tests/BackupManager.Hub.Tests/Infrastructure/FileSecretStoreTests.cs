@@ -32,7 +32,9 @@ public sealed class FileSecretStoreTests
                 Assert.DoesNotContain("Secret42", Encoding.Unicode.GetString(bytes));
             }
             if (!OperatingSystem.IsWindows())
+            {
                 Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(paths.StateDirectory, "store.key")));
+            }
 
             await store.DeleteAsync("hub.email.Main", ct);
             await store.DeleteAsync("hub.email.Main", ct);

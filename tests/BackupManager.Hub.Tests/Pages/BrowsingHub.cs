@@ -24,6 +24,7 @@ public sealed class BrowsingHub : IAsyncLifetime
         ReportKind kind = ReportKind.Snapshot, string? storage = null)
     {
         for (var day = 0; day < 10; day++)
+        {
             await Repository.SaveReportAsync(new BackupReport
             {
                 ReportId = Guid.NewGuid(),
@@ -37,6 +38,7 @@ public sealed class BrowsingHub : IAsyncLifetime
                 StoredBytes = storage is null ? 0 : 5_000_000_000L,
                 StorageHost = storage,
             }, CancellationToken.None);
+        }
     }
 
     /// <summary>A page or fragment with its entities decoded.</summary>

@@ -28,7 +28,9 @@ public sealed class PublicAddressCheckTests
             var (client, _) = await hub.SignedInAsync();
             var page = "";
             for (var tries = 0; tries < 50 && !page.Contains("203.0.113.9"); tries++, await Task.Delay(200))
+            {
                 page = WebUtility.HtmlDecode(await client.GetStringAsync("/Settings/Access"));
+            }
             Assert.Contains("203.0.113.9", page);
         }
         finally

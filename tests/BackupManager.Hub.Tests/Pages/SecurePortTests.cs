@@ -22,7 +22,9 @@ public sealed class SecurePortTests
         using var handler = new SocketsHttpHandler();
         handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
         if (pass is not null)
+        {
             handler.SslOptions.ClientCertificates = [pass];
+        }
         using var client = new HttpClient(handler);
         return (await client.GetAsync($"https://127.0.0.1:{port}/Login")).StatusCode;
     }

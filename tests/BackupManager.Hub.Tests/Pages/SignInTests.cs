@@ -17,8 +17,10 @@ public sealed class SignInTests
         await using var hub = new HubApp();
         var client = hub.Browser();
         for (var i = 0; i < 3; i++)
+        {
             Assert.Contains("Имя или пароль не подходят",
                 await TextAsync(await HubApp.PostAsync(client, "/Login", null, ("Login", "admin"), ("Password", "wrong"))));
+        }
 
         var right = await HubApp.PostAsync(client, "/Login", null, ("Login", "admin"), ("Password", HubApp.Password));
 

@@ -153,7 +153,9 @@ public sealed class SftpServerFactAttribute : FactAttribute
     public SftpServerFactAttribute()
     {
         if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(Variable)))
+        {
             Skip = $"{Variable} is not set: no SFTP server on 127.0.0.1 (.ci/run starts one with rclone serve sftp)";
+        }
     }
 
     public static (string Host, int Port, string User, string Password) Server()
