@@ -162,7 +162,7 @@ public sealed class ConnectionGuard
             key, visitor.BannedUntilUtc, reason, visitor.BanCount);
     }
 
-    private static IPAddress Normalize(IPAddress address) =>
+    internal static IPAddress Normalize(IPAddress address) =>
         address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && address.IsIPv4MappedToIPv6
             ? address.MapToIPv4()
             : address;

@@ -244,11 +244,6 @@ public sealed class HubCertificateAuthority
     /// </summary>
     public async Task RecordUseAsync(string thumbprint, IPAddress? address, CancellationToken cancellationToken)
     {
-        if (address is { IsIPv4MappedToIPv6: true })
-        {
-            address = address.MapToIPv4();
-        }
-
         await _lock.WaitAsync(cancellationToken);
         try
         {
@@ -256,7 +251,7 @@ public sealed class HubCertificateAuthority
             var now = _timeProvider.GetUtcNow();
             passes = passes with
             {
-                Items = passes.Items.Select(p => Matches(p.Thumbprint, thumbprint) ? p with { LastSeen = now, LastAddress = address?.ToString() } : p).ToList()
+                Items = passes.Items.Select(p => Matches(p.Thumbprint, thumbprint) ? p with { LastSeen = now, LastAddress = address is null ? null : ConnectionGuard.Normalize(address).ToString() } : p).ToList()
             };
             await WritePassesAsync(passes, cancellationToken);
         }
