@@ -107,11 +107,13 @@ public sealed class DirectInbox
 
         if (!await _access.IsAuthorizedAsync(context.Request.Headers.Authorization, cancellationToken))
         {
-            // A missing record has a default Until that is never after now, so a first failure
-            // counts as 1. Failures less than 15 minutes apart add up: bad codes at 10:00, 10:10,
-            // 10:20, 10:30 and 10:40 lock the address until 10:55.
-            _failures[address] = (record.Until > now ? record.Count + 1 : 1, now + LockoutTime);
-            _logger.LogWarning("Приём напрямую: неверный код подключения с адреса {Address} ({Failures} из {Max})", address, _failures[address].Count, MaxFailures);
+            // A first failure counts as 1. Failures less than 15 minutes apart add up: bad codes at
+            // 10:00, 10:10, 10:20, 10:30 and 10:40 lock the address until 10:55. The count is taken
+            // from the stored record at the moment of writing, so bad codes checked at the same time
+            // all add up.
+            var failures = _failures.AddOrUpdate(address, (1, now + LockoutTime),
+                (_, stored) => (stored.Until > now ? stored.Count + 1 : 1, now + LockoutTime)).Count;
+            _logger.LogWarning("Приём напрямую: неверный код подключения с адреса {Address} ({Failures} из {Max})", address, failures, MaxFailures);
             await ReplyAsync(context, StatusCodes.Status401Unauthorized, "Код подключения не подходит — возьмите новый в центре: Настройки → Хранилища.");
             return;
         }

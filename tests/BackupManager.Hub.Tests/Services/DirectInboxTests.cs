@@ -45,4 +45,28 @@ public sealed class DirectInboxTests
         var file = Assert.Single(await storage.ListFilesAsync("/reports", CancellationToken.None));
         Assert.Equal("pc-1.report.json", file.Name);
     }
+
+    /// <summary>Wrong codes checked at the same time all count, so the address is locked after them.</summary>
+    [Fact]
+    public async Task WrongCodesSentAtOnceAllCountTowardsTheLock()
+    {
+        await using var hub = new TestHub();
+        // The code is not read yet, so the requests wait for its first read together.
+        var access = new HubDirectAccess(hub.Paths, hub.Secrets, hub.Clock, NullLogger<HubDirectAccess>.Instance);
+        var inbox = new DirectInbox(hub.Paths, access, new CollectTrigger(), hub.Clock, NullLogger<DirectInbox>.Instance);
+
+        async Task<int> PingAsync()
+        {
+            var context = new DefaultHttpContext();
+            context.Connection.RemoteIpAddress = IPAddress.Parse("192.168.1.20");
+            context.Request.Method = "GET";
+            context.Request.Path = "/direct/v1/ping";
+            context.Request.Headers.Authorization = "Bearer AAAA-BBBB-CCCC";
+            await inbox.HandleAsync(context);
+            return context.Response.StatusCode;
+        }
+
+        Assert.All(await Task.WhenAll(Enumerable.Range(0, DirectInbox.MaxFailures).Select(_ => PingAsync())), status => Assert.Equal(401, status));
+        Assert.Equal(429, await PingAsync());
+    }
 }
