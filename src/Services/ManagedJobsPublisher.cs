@@ -491,7 +491,7 @@ public sealed class ManagedJobsPublisher
         CancellationToken cancellationToken)
     {
         // The limit is checked against the size from the folder listing, before anything is
-        // downloaded.
+        // downloaded, and again while downloading, since a storage may serve more than it lists.
         if (file.SizeBytes > MaxStateBytes)
         {
             // Файл мог быть вброшен злоумышленником: не читаем его целиком.
@@ -501,7 +501,7 @@ public sealed class ManagedJobsPublisher
         }
 
         string json;
-        using (var buffer = new MemoryStream())
+        using (var buffer = new BoundedBuffer(MaxStateBytes))
         {
             await provider.DownloadAsync(file.FullPath, buffer, cancellationToken: cancellationToken);
             json = Encoding.UTF8.GetString(buffer.ToArray());

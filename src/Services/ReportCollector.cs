@@ -1019,7 +1019,7 @@ public sealed class ReportCollector
         IStorageProvider provider, RemoteFileInfo file, CancellationToken cancellationToken) where T : class
     {
         // The size is the one reported by the listing, so an oversized file is refused without
-        // being downloaded.
+        // being downloaded; a file that turns out larger while downloading is refused the same way.
         if (file.SizeBytes > MaxReportBytes)
         {
             _logger.LogWarning("Файл «{Name}» размером {Size} байт слишком велик для отчёта (предел {Limit})" +
@@ -1030,9 +1030,14 @@ public sealed class ReportCollector
         string json;
         try
         {
-            using var buffer = new MemoryStream();
+            using var buffer = new BoundedBuffer(MaxReportBytes);
             await provider.DownloadAsync(file.FullPath, buffer, null, cancellationToken);
             json = Encoding.UTF8.GetString(buffer.ToArray());
+        }
+        catch (InvalidDataException ex)
+        {
+            _logger.LogWarning("Файл «{Name}» слишком велик для отчёта ({Reason}) и пропущен", file.Name, ex.Message);
+            return (null, false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

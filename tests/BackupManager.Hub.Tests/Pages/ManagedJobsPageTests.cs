@@ -6,9 +6,11 @@ using BackupManager.Application.Serialization;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Model;
 using BackupManager.Core.Security;
+using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
 using BackupManager.Hub.Security;
 using BackupManager.Hub.Services;
+using BackupManager.Hub.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Hub.Tests;
@@ -75,6 +77,23 @@ public sealed class ManagedJobsPageTests
         var opened = payload.Secrets.ToDictionary(s => s.SecretId, s => Open(machineKey, s, payload.MachineKeyTag));
         Assert.Equal("storage-pw", opened[job.Storage.PasswordSecretId!]);
         Assert.Equal("archive-pw", opened[job.ArchivePasswordSecretId!]);
+
+        // A source line added above the known one leaves the known path its archive subfolder.
+        var form = HubJobForm.From(job);
+        form.Sources = @"D:\New" + "\n" + form.Sources;
+        var (edited, error) = form.Apply(job);
+        Assert.Null(error);
+        Assert.Equal(job.Sources.Single().ArchiveRoot, edited!.Sources.Single(s => s.Path == @"C:\Data").ArchiveRoot);
+
+        // The machine's signed reply, listed smaller than it is served and larger than the limit, is not read.
+        var state = BackupJson.Serialize(new MachineJobsState { Status = "applied", MachineKeyTag = payload.MachineKeyTag, ReportedAtUtc = DateTimeOffset.UtcNow });
+        var reply = BackupJson.Serialize(new MachineJobsStateFile { Payload = state,
+            Signature = Convert.ToBase64String(machineKey.SignData(Encoding.UTF8.GetBytes(state), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) });
+        var stateName = identity.Replace(".identity.json", ".jobs-state.json");
+        await File.WriteAllTextAsync(Path.Combine(root, stateName), reply + new string(' ', (int)ManagedJobsPublisher.MaxStateBytes));
+        await publisher.ReadStatesAsync(provider, "test", [new RemoteFileInfo { Name = stateName, FullPath = "/" + stateName, SizeBytes = reply.Length }],
+            round, HubSettings.Default, CancellationToken.None);
+        Assert.Null((await hub.Services.GetRequiredService<HubJobRepository>().GetMachineAsync(machine, CancellationToken.None))!.StateJson);
         Directory.Delete(root, true);
     }
 
