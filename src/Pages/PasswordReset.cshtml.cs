@@ -59,7 +59,7 @@ public sealed class PasswordResetModel(HubSettingsRepository settings, HubLicens
 
         // Length is measured after trimming, so a password made mostly of spaces is rejected. The
         // stored password is the untrimmed value.
-        if (Password.Trim().Length < 8)
+        if ((Password ?? string.Empty).Trim().Length < 8)
         {
             Error = $"Новый пароль должен быть не короче {8} знаков.";
             return Page();
@@ -72,7 +72,8 @@ public sealed class PasswordResetModel(HubSettingsRepository settings, HubLicens
         }
 
         var settings = await _settings.GetAsync(cancellationToken);
-        var trimmed = Code.Trim();
+        // An empty field is bound as null.
+        var trimmed = (Code ?? string.Empty).Trim();
 
         string? how = null, usedNonce = null, problem = null;
         PasswordResetKey? key = null;

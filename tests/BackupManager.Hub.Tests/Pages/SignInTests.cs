@@ -50,6 +50,8 @@ public sealed class SignInTests
         (string, string)[] fields = [("Login", "admin"), ("Password", "forgotten-new-1"), ("Repeat", "forgotten-new-1")];
         var key = await HubApp.PostAsync(stranger, "/PasswordReset", null, [.. fields, ("Code", "RP1.aaaa.bbbb.cccc")]);
         Assert.Contains("Ключ сброса не принят: ключ подписан ключом «aaaa»", await TextAsync(key));
+        var empty = await HubApp.PostAsync(stranger, "/PasswordReset", null, [.. fields, ("Code", "")]);
+        Assert.Contains("Код восстановления не подходит", await TextAsync(empty));
 
         var reset = await HubApp.PostAsync(stranger, "/PasswordReset", null, [.. fields, ("Code", code.ToLowerInvariant())]);
         Assert.Contains("Пароль администратора сменён", await TextAsync(reset));
