@@ -142,7 +142,7 @@ public sealed class HubSelfBackupService
                         Items = state.Items.Append(record = new HubSelfBackupRecord(
                             plan.BackupId, plan.Type, plan.ChainId, plan.ChainIndex, result.MachineName,
                             plan.FileName, result.OriginalSizeBytes, result.ArchiveSizeBytes,
-                            result.ChecksumSha256, _timeProvider.GetUtcNow()) { FileCount = result.Metadata.FileCount }).ToList(),
+                            result.ChecksumSha256, startedAt) { FileCount = result.Metadata.FileCount }).ToList(),
                         LastAttemptUtc = startedAt,
                         LastSuccessUtc = _timeProvider.GetUtcNow(),
                         LastError = null
@@ -264,7 +264,8 @@ public sealed class HubSelfBackupService
         }
 
         var chainIndex = ordered.Count;
-        // Files are taken only if they changed after the newest copy in this chain was recorded.
+        // Files are taken only if they changed after the newest copy in this chain was started, so a
+        // change made while that copy was written or uploaded is taken by the next one.
         var since = ordered[^1].CreatedAtUtc;
         // The chain id of a full copy is its own backup id, so every incremental repeats the
         // 8-character prefix of its full's file name.

@@ -12,9 +12,15 @@ namespace BackupManager.Hub.Tests;
 
 public sealed class HubSelfBackupScheduleTests
 {
-    private static HubSelfBackupService Backups(TestHub hub) => new(hub.Paths, hub.Database, hub.Settings, hub.Storages,
-        new ZipArchiveWriter(NullLogger<ZipArchiveWriter>.Instance, 1 << 20), hub.Secrets, hub.Notifier, hub.Clock,
+    private static HubSelfBackupService Backups(TestHub hub, TimeProvider? clock = null) => new(hub.Paths, hub.Database, hub.Settings, hub.Storages,
+        new ZipArchiveWriter(NullLogger<ZipArchiveWriter>.Instance, 1 << 20), hub.Secrets, hub.Notifier, clock ?? hub.Clock,
         NullLogger<HubSelfBackupService>.Instance);
+
+    /// <summary>A clock a minute further on at every reading, so a copy ends later than it starts.</summary>
+    private sealed class TickingClock(DateTimeOffset start) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => start = start.AddMinutes(1);
+    }
 
     /// <summary>What <see cref="HubSelfBackupWorker"/> asks on every round: a copy is due once the scheduled moment passed.</summary>
     [Fact]
@@ -95,5 +101,25 @@ public sealed class HubSelfBackupScheduleTests
         var elsewhereStore = new FileSecretStore(new HubAppPaths(elsewhere), NullLogger<FileSecretStore>.Instance);
         await Assert.ThrowsAnyAsync<CryptographicException>(() => elsewhereStore.GetAsync("hub.test", default));
         Assert.Equal("storage-password-1", await hub.Secrets.GetAsync("hub.test", default));
+    }
+
+    [Fact]
+    public async Task AFileChangedWhileACopyIsMadeIsTakenByTheNextIncremental()
+    {
+        await using var hub = new TestHub();
+        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
+        await hub.Settings.SaveAsync(HubSettings.Default with
+        {
+            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
+        });
+        var backups = Backups(hub, new TickingClock(DateTimeOffset.UtcNow));
+        await backups.RunAsync(true, default);
+
+        // The settings file changed after the full copy started and before it was recorded.
+        var started = (await backups.GetStateAsync(default)).LastAttemptUtc!.Value;
+        File.SetLastWriteTimeUtc(Path.Combine(hub.Paths.ConfigDirectory, "hub.json"), started.UtcDateTime.AddSeconds(1));
+        await backups.RunAsync(false, default);
+        using var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(store, "*_inc1.zip", SearchOption.AllDirectories)));
+        Assert.Contains(zip.Entries, e => e.FullName == "hub/config/hub.json");
     }
 }
