@@ -243,7 +243,11 @@ public sealed class HubJobForm
             .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(static line => line.Trim('"').Trim())
             .Where(static line => line.Length > 0)
-            .Distinct(StringComparer.OrdinalIgnoreCase);
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        // Subfolders of the known paths still in the form are kept for them, so a new line above
+        // a known one does not take its subfolder.
+        var kept = paths.Where(roots.ContainsKey).Select(path => roots[path].ArchiveRoot).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var path in paths)
         {
             // used holds only roots claimed by lines already processed. A known path keeps its
@@ -254,19 +258,20 @@ public sealed class HubJobForm
                 sources.Add(knownSource with { Path = path });
                 continue;
             }
-            // Example: a known path on source_1 comes first, and then a new path gets source_2.
-            sources.Add(new BackupSource { Path = path, ArchiveRoot = NextArchiveRoot(used) });
+            // Example: with a known path on source_1, a new path gets source_2 whether its line
+            // comes before or after the known one.
+            sources.Add(new BackupSource { Path = path, ArchiveRoot = NextArchiveRoot(used, kept) });
         }
         return sources;
     }
 
-    private static string NextArchiveRoot(HashSet<string> used)
+    private static string NextArchiveRoot(HashSet<string> used, HashSet<string> kept)
     {
-        // The loop ends because used is finite. Each call also reserves the name it returns.
+        // The loop ends because used and kept are finite. Each call also reserves the name it returns.
         for (var number = 1; ; number++)
         {
             var root = $"source_{number}";
-            if (used.Add(root)) return root;
+            if (!kept.Contains(root) && used.Add(root)) return root;
         }
     }
 
