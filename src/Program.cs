@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using BackupManager.Application.Updates;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Licensing;
@@ -371,7 +370,7 @@ try
 
     return 0;
 }
-catch (IOException exception) when (exception.InnerException is SocketException { SocketErrorCode: SocketError.AddressAlreadyInUse })
+catch (IOException exception) when (exception.InnerException is Microsoft.AspNetCore.Connections.AddressInUseException)
 {
     Log.Fatal(exception,
         "Центр отчётов не запустился: порт уже занят другой программой. Откройте {File}, укажите свободные порты в разделе network и запустите службу заново",

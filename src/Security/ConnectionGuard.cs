@@ -224,10 +224,12 @@ public sealed class ConnectionGuard
     public IReadOnlyList<BlockedAddress> Blocked()
     {
         var now = _timeProvider.GetUtcNow();
+        // The ban end is read once per address, since a release may clear it meanwhile.
         return _visitors
-            .Where(pair => pair.Value.BannedUntilUtc is { } until && until > now)
-            .Select(pair => new BlockedAddress(pair.Key, pair.Value.BannedUntilUtc!.Value, pair.Value.BanCount,
-                pair.Value.LastReason ?? string.Empty))
+            .Select(pair => (pair.Key, Visitor: pair.Value, Until: pair.Value.BannedUntilUtc))
+            .Where(entry => entry.Until > now)
+            .Select(entry => new BlockedAddress(entry.Key, entry.Until!.Value, entry.Visitor.BanCount,
+                entry.Visitor.LastReason ?? string.Empty))
             .OrderBy(b => b.UntilUtc)
             .ToList();
     }

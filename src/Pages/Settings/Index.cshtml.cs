@@ -470,7 +470,7 @@ public sealed class IndexModel : HubPageModel
         var allowed = await _repository.AllowMachineReissueAsync(clientKey ?? string.Empty, machineKey ?? string.Empty, cancellationToken);
         Say(allowed
             ? "Перевыпуск разрешён: машина получит новый паспорт при ближайшей отправке отчёта."
-            : "Такой машины в списке нет.", "ok");
+            : "Такой машины в списке нет.", allowed ? "ok" : "warn");
         return RedirectToPage();
     }
 

@@ -391,8 +391,8 @@ public sealed class NotificationsModel(
             long? marker = long.TryParse(cursor, System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out long parsed) ? parsed : null;
 
-            // Counts every chat returned across all pages read, not distinct chats.
-            int found = 0;
+            // The chats returned across all pages read, each once.
+            var found = new HashSet<string>(StringComparer.Ordinal);
 
             // Листаем страницы: за одну Max может досылать сообщения постранично, а не все
             // сразу. Числом страниц ограничено, чтобы запрос администратора не ушёл в длинный.
@@ -405,7 +405,7 @@ public sealed class NotificationsModel(
                 foreach (BotChat chat in updates.Chats)
                 {
                     await bots.RememberChatAsync(chat, cancellationToken);
-                    found++;
+                    found.Add(chat.Address);
                 }
 
                 // The cursor is stored after every page that moved it, not once at the end, so
@@ -429,8 +429,10 @@ public sealed class NotificationsModel(
             // Loading again picks up the chats that were just remembered, so they appear among the
             // Candidates on the returned page.
             await LoadAsync(cancellationToken);
-            CheckResult = found > 0
-                ? $"Max: новых собеседников бота — {found}. Они в списке «Кто писал ботам» ниже, нажмите «Добавить»."
+            // Only the found chats that the list below shows, those not added yet, are counted as new.
+            int shown = Candidates.Count(c => c.Channel == HubChannel.Max && found.Contains(c.ChatId));
+            CheckResult = shown > 0
+                ? $"Max: новых собеседников бота — {shown}. Они в списке «Кто писал ботам» ниже, нажмите «Добавить»."
                 : "Max: новых собеседников нет. Попросите человека открыть бота и нажать «Начать», затем повторите.";
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
