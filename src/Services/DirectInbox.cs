@@ -97,9 +97,14 @@ public sealed class DirectInbox
         }
 
         var now = _timeProvider.GetUtcNow();
-        // Blocks only when five bad codes have been counted and their window has not ended. Once
-        // Until passes, the next bad code starts the count again at 1.
-        if (_failures.TryGetValue(address, out var record) && record.Count >= MaxFailures && record.Until > now)
+        // Each attempt is counted before its code is checked, so attempts checked at the same time
+        // can't all pass the lock; a good code clears the count below. Blocks once five attempts
+        // have been counted and their window has not ended; attempts during a lock do not move its
+        // end. Once Until passes, the next attempt starts the count again at 1.
+        var record = _failures.AddOrUpdate(address, (1, now + LockoutTime), (_, stored) => stored.Until > now
+            ? (stored.Count + 1, stored.Count >= MaxFailures ? stored.Until : now + LockoutTime)
+            : (1, now + LockoutTime));
+        if (record.Count > MaxFailures)
         {
             await ReplyAsync(context, 429, $"С этого адреса слишком много неверных кодов подключения. Попробуйте после {record.Until.ToLocalTime():HH:mm}.");
             return;
@@ -107,13 +112,9 @@ public sealed class DirectInbox
 
         if (!await _access.IsAuthorizedAsync(context.Request.Headers.Authorization, cancellationToken))
         {
-            // A first failure counts as 1. Failures less than 15 minutes apart add up: bad codes at
-            // 10:00, 10:10, 10:20, 10:30 and 10:40 lock the address until 10:55. The count is taken
-            // from the stored record at the moment of writing, so bad codes checked at the same time
-            // all add up.
-            var failures = _failures.AddOrUpdate(address, (1, now + LockoutTime),
-                (_, stored) => (stored.Until > now ? stored.Count + 1 : 1, now + LockoutTime)).Count;
-            _logger.LogWarning("Приём напрямую: неверный код подключения с адреса {Address} ({Failures} из {Max})", address, failures, MaxFailures);
+            // Failures less than 15 minutes apart add up: bad codes at 10:00, 10:10, 10:20, 10:30
+            // and 10:40 lock the address until 10:55.
+            _logger.LogWarning("Приём напрямую: неверный код подключения с адреса {Address} ({Failures} из {Max})", address, record.Count, MaxFailures);
             await ReplyAsync(context, StatusCodes.Status401Unauthorized, "Код подключения не подходит — возьмите новый в центре: Настройки → Хранилища.");
             return;
         }
