@@ -16,6 +16,18 @@ public sealed class HubSelfBackupScheduleTests
         new ZipArchiveWriter(NullLogger<ZipArchiveWriter>.Instance, 1 << 20), hub.Secrets, hub.Notifier, clock ?? hub.Clock,
         NullLogger<HubSelfBackupService>.Instance);
 
+    /// <summary>Makes a folder in the data folder the main storage; returns the folder.</summary>
+    private static async Task<string> FolderStorageAsync(TestHub hub, HubSelfBackupSettings? selfBackup = null)
+    {
+        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
+        await hub.Settings.SaveAsync(HubSettings.Default with
+        {
+            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
+            SelfBackup = selfBackup ?? HubSelfBackupSettings.Default,
+        });
+        return store;
+    }
+
     /// <summary>A clock a minute further on at every reading, so a copy ends later than it starts.</summary>
     private sealed class TickingClock(DateTimeOffset start) : TimeProvider
     {
@@ -27,12 +39,7 @@ public sealed class HubSelfBackupScheduleTests
     public async Task ACopyIsDueOnlyAfterTheScheduledMomentAndAFailureWaitsAnHour()
     {
         await using var hub = new TestHub();
-        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
-        await hub.Settings.SaveAsync(HubSettings.Default with
-        {
-            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
-            SelfBackup = HubSelfBackupSettings.Default with { Enabled = true, Day = DayOfWeek.Monday, TimeOfDay = TimeSpan.FromHours(2) },
-        });
+        await FolderStorageAsync(hub, HubSelfBackupSettings.Default with { Enabled = true, Day = DayOfWeek.Monday, TimeOfDay = TimeSpan.FromHours(2) });
         var backups = Backups(hub);
         DateTimeOffset Monday(int week, int hour, int minute = 0)
         {
@@ -81,11 +88,7 @@ public sealed class HubSelfBackupScheduleTests
     public async Task ACopyWithoutAPasswordCarriesNoKeyThatOpensItsSecrets()
     {
         await using var hub = new TestHub();
-        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
-        await hub.Settings.SaveAsync(HubSettings.Default with
-        {
-            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
-        });
+        var store = await FolderStorageAsync(hub);
         await hub.Secrets.SetAsync("hub.test", "storage-password-1", default);
         await Backups(hub).RunAsync(true, default);
 
@@ -107,11 +110,7 @@ public sealed class HubSelfBackupScheduleTests
     public async Task AFileChangedWhileACopyIsMadeIsTakenByTheNextIncremental()
     {
         await using var hub = new TestHub();
-        var store = Directory.CreateDirectory(Path.Combine(hub.Paths.DataDirectory, "store")).FullName;
-        await hub.Settings.SaveAsync(HubSettings.Default with
-        {
-            Storage = HubStorageSettings.Default with { Kind = StorageKind.SmbNetworkShare, Host = store },
-        });
+        var store = await FolderStorageAsync(hub);
         var backups = Backups(hub, new TickingClock(DateTimeOffset.UtcNow));
         await backups.RunAsync(true, default);
 
