@@ -1,2 +1,2 @@
-// Imported by Services/HubSelfBackupService.2.cs; no type of the Hub lives here.
+// Imported by Services/HubSelfBackupState.cs; no type of the Hub lives here.
 namespace BackupManager.Hub.Email;
