@@ -6,7 +6,7 @@ namespace BackupManager.Hub.Configuration;
 
 /// <summary>
 /// Хранилище-приёмник резервных копий. Администратор сервера может вести НЕСКОЛЬКО
-/// таких хранилищ (<see cref="HubSettings.Storages"/>): у каждого свой Id, все читаются
+/// таких хранилищ (<see cref="HubSettings.AdditionalStorages"/>): у каждого свой Id, все читаются
 /// «как есть», копии проверяются Хабом по привязке. <see cref="Id"/> = "" — основное
 /// хранилище (настройка, существовавшая до появления нескольких).
 /// </summary>
@@ -181,8 +181,8 @@ public sealed record HubStorageSettings
     /// вещи, и подмена одного другим выдавала бы себя за «сменился».
     /// </summary>
     [JsonIgnore]
-    public string? Fingerprint => this.Kind == StorageKind.Sftp
-        ? this.SshHostKeyFingerprint
-        : this.TlsCertificateThumbprint;
+    public string? Fingerprint => Kind == StorageKind.Sftp
+        ? SshHostKeyFingerprint
+        : TlsCertificateThumbprint;
 
 }

@@ -350,9 +350,8 @@ public sealed class HubDatabase
         // Служебные сообщения центра (адрес для входа снаружи, шквал подключений к порту)
         // не должны уходить тем, кто числится получателем ради своих клиентов: адрес центра
         // не их дело. Администратор отмечает надёжную запись переключателем в «Настройках».
-        var recipientColumns = await connection.QueryAsync<string>(
-            "SELECT name FROM pragma_table_info('recipients');");
-        var columns = recipientColumns.ToList();
+        var columns = (await connection.QueryAsync<string>(
+            "SELECT name FROM pragma_table_info('recipients');")).ToList();
         // The admin column exists once this promotion has run, so it runs only once and never
         // overwrites flags set by hand later. Anything added after this return would be skipped on
         // every database that already has the column.
@@ -412,9 +411,8 @@ public sealed class HubDatabase
         }
 
         // Таблица clients: признак «таблица ещё в старой схеме» — отсутствует колонка ключа.
-        var clientColumns = await connection.QueryAsync<string>(
-            "SELECT name FROM pragma_table_info('clients');");
-        var columns = clientColumns.ToList();
+        var columns = (await connection.QueryAsync<string>(
+            "SELECT name FROM pragma_table_info('clients');")).ToList();
         // A clients table that already has client_key, including the one Schema creates on a new
         // file, needs no migration.
         if (columns.Contains("client_key", StringComparer.Ordinal)) return;
@@ -431,7 +429,7 @@ public sealed class HubDatabase
         // Варианты имени схлопываются в одного клиента: дата первого приёма — самая ранняя,
         // последнего — самая поздняя, блокировка — если хоть у одного варианта она есть.
         var merged = legacy
-            .GroupBy(c => Core.Naming.ClientKey.Normalize(c.ClientName) ?? c.ClientName, StringComparer.Ordinal)
+            .GroupBy(c => ClientKey.Normalize(c.ClientName) ?? c.ClientName, StringComparer.Ordinal)
             .Select(g => new
             {
                 Key = g.Key,

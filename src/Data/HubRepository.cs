@@ -416,7 +416,7 @@ public sealed class HubRepository(HubDatabase database, TimeProvider timeProvide
             LatestBytes = r.LatestBytes,
             LatestAtUtc = ParseOrDefault(r.LatestAtText),
             BaseBytes = r.BaseBytes,
-            BaseAtUtc = r.BaseAtText is null ? (DateTimeOffset?)null : ParseOrDefault(r.BaseAtText),
+            BaseAtUtc = r.BaseAtText is null ? null : ParseOrDefault(r.BaseAtText),
         }).ToList();
     }
 

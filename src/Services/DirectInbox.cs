@@ -106,7 +106,7 @@ public sealed class DirectInbox
             : (1, now + LockoutTime));
         if (record.Count > MaxFailures)
         {
-            await ReplyAsync(context, 429, $"С этого адреса слишком много неверных кодов подключения. Попробуйте после {record.Until.ToLocalTime():HH:mm}.");
+            await ReplyAsync(context, StatusCodes.Status429TooManyRequests, $"С этого адреса слишком много неверных кодов подключения. Попробуйте после {record.Until.ToLocalTime():HH:mm}.");
             return;
         }
 
@@ -256,15 +256,15 @@ public sealed class DirectInbox
         }
 
         using var buffer = new MemoryStream();
-        var limited = new byte[81920];
+        var chunk = new byte[81920];
         int read;
-        while ((read = await context.Request.Body.ReadAsync(limited, context.RequestAborted)) > 0)
+        while ((read = await context.Request.Body.ReadAsync(chunk, context.RequestAborted)) > 0)
         {
             if (buffer.Length + read > MaxFileBytes)
             {
                 throw new DirectRequestException(StatusCodes.Status413PayloadTooLarge, $"Файл больше {MaxFileBytes / MiB} МБ — это не отчёт.");
             }
-            buffer.Write(limited, 0, read);
+            buffer.Write(chunk, 0, read);
         }
 
         // The body goes to a unique temporary name and is then moved over the target. Readers

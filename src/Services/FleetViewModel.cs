@@ -1,14 +1,7 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Net.NetworkInformation;
 using BackupManager.Core.Model;
 using BackupManager.Hub.Data;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
 
 namespace BackupManager.Hub.Services;
 
@@ -23,28 +16,28 @@ public sealed record MachineSeatCandidate(
         IReadOnlyList<MachineRow> rows)
     {
         var grouped = new Dictionary<string, List<MachineSeatCandidate>>(StringComparer.Ordinal);
-        foreach (var row in rows.GroupBy(r => r.PublicKey, StringComparer.Ordinal))
+        foreach (var keyRows in rows.GroupBy(r => r.PublicKey, StringComparer.Ordinal))
         {
             // A row's time is the later of its last-seen and issued times, and the key's last-seen
             // is the maximum over its rows. Unparseable text becomes MinValue, so it never wins
             // over a real time.
-            var last = row.Max(r => Parse(r.LastSeenUtcText) > Parse(r.IssuedAtUtcText)
+            var last = keyRows.Max(r => Parse(r.LastSeenUtcText) > Parse(r.IssuedAtUtcText)
                 ? Parse(r.LastSeenUtcText)
                 : Parse(r.IssuedAtUtcText));
 
             // The displayed machine name comes from the most recently issued row. Ties keep the
             // earlier row, since OrderByDescending is stable.
-            var latest = row.OrderByDescending(r => Parse(r.IssuedAtUtcText)).First();
+            var latest = keyRows.OrderByDescending(r => Parse(r.IssuedAtUtcText)).First();
             var candidate = new MachineSeatCandidate(
-                row.Key,
+                keyRows.Key,
                 latest.MachineName,
-                row.Select(r => r.MachineName).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
-                row.Select(r => r.ClientName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+                keyRows.Select(r => r.MachineName).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+                keyRows.Select(r => r.ClientName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
                 last);
 
             // Candidates are bucketed by tag, so distinct public keys sharing a tag end up in one
             // list.
-            var tag = ClientIdentity.KeyTag(row.Key);
+            var tag = ClientIdentity.KeyTag(keyRows.Key);
             if (!grouped.TryGetValue(tag, out var list))
             {
                 list = [];

@@ -34,7 +34,7 @@ public static partial class HubJobSecrets
         SecretIds.EnsureNotInternal(secretId, purpose);
         if (!IsValid(secretId))
         {
-            throw new ConfigurationException($"Пароль задания записан под чужим именем — центр такое имя не выдаёт. Сохраните задание заново.", $"{purpose}: имя секрета «{secretId}» не подходит, ожидается «hubjob.» и 32 шестнадцатеричных знака.");
+            throw new ConfigurationException("Пароль задания записан под чужим именем — центр такое имя не выдаёт. Сохраните задание заново.", $"{purpose}: имя секрета «{secretId}» не подходит, ожидается «hubjob.» и 32 шестнадцатеричных знака.");
         }
         return secretId!;
     }

@@ -141,8 +141,8 @@ public sealed class HubJobService
 
         // Новое задание сверх предела не заводят; правку уже заведённого
         // пускают, иначе за верхней границей от них не избавиться.
-        if (previous is null && await _jobs.CountJobsAsync(computer.MachineId, cancellationToken) >= 100)
-            return $"У компьютера уже {100} заданий из центра — больше программа не примет.";
+        if (previous is null && await _jobs.CountJobsAsync(computer.MachineId, cancellationToken) >= ManagedJobRules.MaxJobs)
+            return $"У компьютера уже {ManagedJobRules.MaxJobs} заданий из центра — больше программа не примет.";
 
         // The check runs before any password is written, so a rejected job changes nothing in the
         // secret store.
@@ -185,8 +185,8 @@ public sealed class HubJobService
             return (null, "Такого шаблона нет — его уже убрали. Обновите страницу.");
 
         // This path always creates a new job, so the limit is checked unconditionally.
-        if (await _jobs.CountJobsAsync(computer.MachineId, cancellationToken) >= 100)
-            return (null, $"У компьютера «{computer.MachineName}» уже {100} заданий из центра.");
+        if (await _jobs.CountJobsAsync(computer.MachineId, cancellationToken) >= ManagedJobRules.MaxJobs)
+            return (null, $"У компьютера «{computer.MachineName}» уже {ManagedJobRules.MaxJobs} заданий из центра.");
 
         var renames = new Dictionary<string, string>(StringComparer.Ordinal);
         // Each distinct secret id of the template gets exactly one fresh id, remembered in
@@ -327,11 +327,11 @@ public sealed class HubJobService
         CancellationToken cancellationToken)
     {
         if (!string.IsNullOrEmpty(storagePassword))
-            await _secrets.SetAsync(HubJobSecrets.Ensure(job.Storage.PasswordSecretId, "Пароль хранилища задания «" + job.Name + "»"), storagePassword!, cancellationToken);
+            await _secrets.SetAsync(HubJobSecrets.Ensure(job.Storage.PasswordSecretId, "Пароль хранилища задания «" + job.Name + "»"), storagePassword, cancellationToken);
         // An archive password is stored only when the job has an archive secret id. A password
         // entered for a job without encryption is ignored.
         if (!string.IsNullOrEmpty(archivePassword) && job.ArchivePasswordSecretId is { } archiveSecret)
-            await _secrets.SetAsync(HubJobSecrets.Ensure(archiveSecret, "Пароль шифрования задания «" + job.Name + "»"), archivePassword!, cancellationToken);
+            await _secrets.SetAsync(HubJobSecrets.Ensure(archiveSecret, "Пароль шифрования задания «" + job.Name + "»"), archivePassword, cancellationToken);
 
         // A new job has nothing to clean up. Otherwise, any secret the previous version used but
         // the current one no longer references is deleted, but only if its id passes IsValid.

@@ -6,7 +6,7 @@ namespace BackupManager.Application.Jobs;
 public static class ManagedJobRules
 {
     /// <summary>Most jobs the Hub sends to one machine.</summary>
-    private const int MaxJobs = 100;
+    internal const int MaxJobs = 100;
 
     /// <summary>Every password id the job refers to (storages, archive, database, 1C bases); empty ids are kept, missing ones left out.</summary>
     public static IEnumerable<string> SecretIds(BackupJob job)
