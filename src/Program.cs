@@ -105,7 +105,7 @@ try
         sp.GetRequiredService<TimeProvider>(),
         sp.GetRequiredService<ILoggerFactory>()));
     builder.Services.AddHostedService<HubUpdateWorker>();
-    builder.Services.AddAuthentication("Cookies").AddCookie(options =>
+    builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
     {
         options.LoginPath = "/Login";
         options.LogoutPath = "/Logout";
@@ -128,7 +128,7 @@ try
     // separate instance from the ISecretStore singleton.
     var secrets = OperatingSystem.IsWindows()
         ? SecretStoreFactory.Create(new HubAppPaths(paths), NullLoggerFactory.Instance)
-        : (ISecretStore)new FileSecretStore(new HubAppPaths(paths),
+        : new FileSecretStore(new HubAppPaths(paths),
             NullLogger<FileSecretStore>.Instance);
 
     // Restored secrets are imported before the certificate authority first reads the store.
@@ -139,11 +139,11 @@ try
     await authority.WarmUpAsync();
 
     var network = settings.Network;
-    var serverCertificates = new HubServerCertificate(authority, loggerFactory.CreateLogger<HubServerCertificate>());
+    var serverCertificate = new HubServerCertificate(authority, loggerFactory.CreateLogger<HubServerCertificate>());
 
     // Current must hold a certificate before the first handshake on the secure port.
     if (network.SecurePort > 0)
-        await serverCertificates.RefreshAsync(network);
+        await serverCertificate.RefreshAsync(network);
 
     var guard = new ConnectionGuard(repository, TimeProvider.System, loggerFactory.CreateLogger<ConnectionGuard>());
     var directAccess = new HubDirectAccess(paths, secrets, TimeProvider.System,
@@ -156,7 +156,7 @@ try
     // get the same instances the listeners use.
     builder.Services.AddSingleton(directAccess);
     builder.Services.AddSingleton(authority);
-    builder.Services.AddSingleton(serverCertificates);
+    builder.Services.AddSingleton(serverCertificate);
     builder.Services.AddSingleton(guard);
     builder.Services.AddSingleton(repository);
 
@@ -246,7 +246,7 @@ try
                     // Connections dropped earlier, such as a failed TLS handshake or a rejected
                     // client certificate, reach the guard with reached = false. The key must match
                     // in both places.
-                    var reached = connection.Items.TryGetValue("dralarex.reached", out var value) && value is true;
+                    var reached = connection.Items.TryGetValue(ConnectionGuard.ReachedKey, out var value) && value is true;
                     await guard.LeaveAsync(address, reached, CancellationToken.None);
                 }
             });
@@ -254,9 +254,9 @@ try
             listen.UseHttps(https =>
             {
                 // The selector reads Current on every handshake, so a certificate replaced in
-                // serverCertificates takes effect for new connections without rebuilding the
+                // serverCertificate takes effect for new connections without rebuilding the
                 // listener.
-                https.ServerCertificateSelector = (_, _) => serverCertificates.Current;
+                https.ServerCertificateSelector = (_, _) => serverCertificate.Current;
                 https.SslProtocols = System.Security.Authentication.SslProtocols.Tls12
                     | System.Security.Authentication.SslProtocols.Tls13;
                 https.HandshakeTimeout = TimeSpan.FromSeconds(10);
@@ -305,7 +305,7 @@ try
         var items = context.Features.Get<Microsoft.AspNetCore.Connections.Features.IConnectionItemsFeature>();
 
         if (items is not null)
-            items.Items["dralarex.reached"] = true;
+            items.Items[ConnectionGuard.ReachedKey] = true;
 
         await next();
     });
@@ -370,7 +370,7 @@ try
 
     return 0;
 }
-catch (IOException exception) when (exception.InnerException is Microsoft.AspNetCore.Connections.AddressInUseException)
+catch (IOException exception) when (exception.InnerException is AddressInUseException)
 {
     Log.Fatal(exception,
         "Центр отчётов не запустился: порт уже занят другой программой. Откройте {File}, укажите свободные порты в разделе network и запустите службу заново",

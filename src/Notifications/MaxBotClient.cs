@@ -45,7 +45,7 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
         CancellationToken cancellationToken)
     {
         var address = string.IsNullOrWhiteSpace(baseUrl) ? DefaultApiBase : baseUrl.Trim().TrimEnd('/');
-        var client = await this.GetClientAsync(address, certificateThumbprint, cancellationToken);
+        var client = await GetClientAsync(address, certificateThumbprint, cancellationToken);
         using var request = new HttpRequestMessage(method, address + "/" + pathAndQuery.TrimStart('/'))
         {
             Content = payload is null ? null : JsonContent.Create(payload),
@@ -107,7 +107,7 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
             : "user_id=" + Uri.EscapeDataString(address);
         try
         {
-            var response = await this.CallAsync(
+            var response = await CallAsync(
                 baseUrl,
                 certificateThumbprint,
                 token,
@@ -126,23 +126,23 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
             if (response.StatusCode == 429)
             {
                 var wait = response.RetryAfter ?? TimeSpan.FromSeconds(30);
-                this._logger.LogWarning("Max просит подождать {Seconds} с перед сообщением получателю {Address}", wait.TotalSeconds, address);
+                _logger.LogWarning("Max просит подождать {Seconds} с перед сообщением получателю {Address}", wait.TotalSeconds, address);
                 return DeliveryResult.Retry(reason, wait);
             }
             // Any other 4xx is treated as permanent: the same request would be rejected again.
             if (response.StatusCode is >= 400 and < 500)
             {
-                this._logger.LogWarning(
+                _logger.LogWarning(
                     "Сообщение в Max получателю {Address} не доставлено и повторяться не будет: {Error}", address, reason);
                 return DeliveryResult.Failed(reason);
             }
             // Non-2xx codes outside 4xx, such as 5xx or 3xx, are retried.
-            this._logger.LogWarning("Сообщение в Max получателю {Address} не доставлено, будет повторено: {Error}", address, reason);
+            _logger.LogWarning("Сообщение в Max получателю {Address} не доставлено, будет повторено: {Error}", address, reason);
             return DeliveryResult.Retry(reason);
         }
         catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            this._logger.LogWarning(exception, "Сообщение в Max получателю {Address} не отправлено, будет повторено", address);
+            _logger.LogWarning(exception, "Сообщение в Max получателю {Address} не отправлено, будет повторено", address);
             return DeliveryResult.Retry(TelegramDelivery.Describe(exception));
         }
     }
@@ -163,7 +163,7 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
         // server's default position.
         var query = "updates?limit=100&timeout=0&types=bot_started,message_created" +
             (marker is { } position ? "&marker=" + position.ToString(CultureInfo.InvariantCulture) : string.Empty);
-        var response = await this.CallAsync(
+        var response = await CallAsync(
             baseUrl, certificateThumbprint, token, HttpMethod.Get, query, payload: null, timeout, cancellationToken);
         if (!response.Ok)
         {
@@ -186,22 +186,22 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
     /// </summary>
     private async Task<HttpClient> GetClientAsync(string baseUrl, string? thumbprint, CancellationToken cancellationToken)
     {
-        await this._clientLock.WaitAsync(cancellationToken);
+        await _clientLock.WaitAsync(cancellationToken);
         try
         {
             var normalized = CertificateThumbprint.Normalize(thumbprint);
             // The client is reused only while the normalized thumbprint stays the same. A change,
             // or a switch between set and null, rebuilds it.
-            if (this._clientCreated && this._httpClient is not null && string.Equals(this._clientThumbprint, normalized, StringComparison.Ordinal))
+            if (_clientCreated && _httpClient is not null && string.Equals(_clientThumbprint, normalized, StringComparison.Ordinal))
             {
-                return this._httpClient;
+                return _httpClient;
             }
-            this._httpClient?.Dispose();
-            if (this._testHandler is not null)
+            _httpClient?.Dispose();
+            if (_testHandler is not null)
             {
                 // disposeHandler is false so the injected handler survives every rebuild of the
                 // client and its disposal.
-                this._httpClient = new HttpClient(this._testHandler, disposeHandler: false);
+                _httpClient = new HttpClient(_testHandler, disposeHandler: false);
             }
             else
             {
@@ -213,17 +213,17 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
                     // The callback is installed only when a thumbprint is given. Without one, the
                     // platform's default certificate validation applies.
                     socketsHandler.SslOptions.RemoteCertificateValidationCallback =
-                        (_, certificate, chain, errors) => this.AcceptCertificate(certificate, chain, errors, normalized, baseUrl);
+                        (_, certificate, chain, errors) => AcceptCertificate(certificate, chain, errors, normalized, baseUrl);
                 }
-                this._httpClient = new HttpClient(socketsHandler);
+                _httpClient = new HttpClient(socketsHandler);
             }
-            this._clientThumbprint = normalized;
-            this._clientCreated = true;
-            return this._httpClient;
+            _clientThumbprint = normalized;
+            _clientCreated = true;
+            return _httpClient;
         }
         finally
         {
-            this._clientLock.Release();
+            _clientLock.Release();
         }
     }
 
@@ -242,13 +242,13 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
         }
         if (certificate is null)
         {
-            this._logger.LogError("Сервер Max {BaseUrl} не предъявил сертификат", baseUrl);
+            _logger.LogError("Сервер Max {BaseUrl} не предъявил сертификат", baseUrl);
             return false;
         }
         // A name mismatch is never overridden by the pinned thumbprint.
         if ((errors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
         {
-            this._logger.LogError("Сертификат сервера Max {BaseUrl} выдан на другое имя ({Errors})", baseUrl, errors);
+            _logger.LogError("Сертификат сервера Max {BaseUrl} выдан на другое имя ({Errors})", baseUrl, errors);
             return false;
         }
         // The leaf and every chain element are checked, so the pin may name the server
@@ -262,7 +262,7 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
         {
             return true;
         }
-        this._logger.LogError(
+        _logger.LogError(
             "Сертификат сервера Max {BaseUrl} не принят: ожидался отпечаток {Expected} в цепочке, получены {Actual} ({Errors})",
             baseUrl,
             CertificateThumbprint.ForDisplay(expected),
@@ -273,8 +273,8 @@ public sealed class MaxBotClient(ILogger<MaxBotClient> logger, HttpMessageHandle
 
     public void Dispose()
     {
-        this._httpClient?.Dispose();
-        this._clientLock.Dispose();
+        _httpClient?.Dispose();
+        _clientLock.Dispose();
     }
 }
 
@@ -289,17 +289,17 @@ public sealed record MaxApiResponse(
     string RawBody,
     TimeSpan? RetryAfter)
 {
-    public bool Ok => this.StatusCode is >= 200 and < 300;
+    public bool Ok => StatusCode is >= 200 and < 300;
 
     public string Describe()
     {
-        if (this.ErrorCode is null && this.ErrorMessage is null)
+        if (ErrorCode is null && ErrorMessage is null)
         {
             // When the body has no code or message, at most 300 characters of it are shown,
             // followed by "…".
-            return "ответ: " + (this.RawBody.Length > 300 ? this.RawBody[..300] + "…" : this.RawBody);
+            return "ответ: " + (RawBody.Length > 300 ? RawBody[..300] + "…" : RawBody);
         }
-        return (this.ErrorCode ?? "без кода") + ": " + (this.ErrorMessage ?? "без сообщения");
+        return (ErrorCode ?? "без кода") + ": " + (ErrorMessage ?? "без сообщения");
     }
 
     public static MaxApiResponse From(int statusCode, string body, TimeSpan? retryAfter)

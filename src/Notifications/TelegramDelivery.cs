@@ -42,7 +42,7 @@ public static class TelegramDelivery
             if (result.ErrorCode == 429)
             {
                 // Telegram просит подождать: раньше повтор бы только добавил отказов.
-                var wait = System.Text.RegularExpressions.Regex.Match(result.Description, "retry after (\\d+)");
+                var wait = Regex.Match(result.Description, "retry after (\\d+)");
                 // "retry after 17" gives a 17 s delay, and a description without it gives 30 s. A
                 // number too large for int throws, and that exception ends in the generic Retry
                 // below without a delay.

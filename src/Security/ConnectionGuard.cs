@@ -23,17 +23,17 @@ public sealed class ConnectionGuard
     public const string ReachedKey = "dralarex.reached";
 
     private static readonly TimeSpan BanMemory = TimeSpan.FromDays(1);
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Visitor> _visitors = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, Visitor> _visitors = new(StringComparer.Ordinal);
     private readonly HubSettingsRepository _settings;
     private readonly TimeProvider _timeProvider;
-    private readonly Microsoft.Extensions.Logging.ILogger<ConnectionGuard> _logger;
+    private readonly ILogger<ConnectionGuard> _logger;
     private long _refused;
     private long _bans;
     private long _refusedSinceAlarm;
     private DateTimeOffset? _lastAlarmUtc;
 
     public ConnectionGuard(HubSettingsRepository settings, TimeProvider timeProvider,
-        Microsoft.Extensions.Logging.ILogger<ConnectionGuard> logger)
+        ILogger<ConnectionGuard> logger)
     {
         _settings = settings;
         _timeProvider = timeProvider;

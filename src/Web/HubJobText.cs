@@ -10,7 +10,7 @@ public static class HubJobText
     /// An empty list shows a dash rather than an empty cell.
     /// </summary>
     public static string Sources(BackupJob job) =>
-        job.Sources.Count == 0 ? "—" : string.Join("; ", job.Sources.Select(static s => s.Path));
+        job.Sources.Count == 0 ? HubFormat.Dash : string.Join("; ", job.Sources.Select(static s => s.Path));
 
     public static string Storage(BackupJob job) => job.Storage.Describe();
 

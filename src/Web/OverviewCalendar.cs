@@ -54,8 +54,7 @@ public static class OverviewCalendar
             var parked = machineJobs is not null && machineJobs.All(j => !j.Enabled);
             // Reports without a JobId always stay. With a list, reports of jobs not on it are
             // dropped. With an empty list, only reports without a JobId remain.
-            var reported = machine.Where(r => known is null || r.JobId is null || known.ContainsKey(r.JobId)).ToList();
-            var all = reported.OrderBy(r => r.CreatedAtUtc).ToList();
+            var all = machine.Where(r => known is null || r.JobId is null || known.ContainsKey(r.JobId)).OrderBy(r => r.CreatedAtUtc).ToList();
             // A machine with no remaining reports is left off the page entirely.
             if (all.Count == 0) continue;
             // Disabled jobs still supply the latest report and the day cells, but not intervals or
