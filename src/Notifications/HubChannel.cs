@@ -1,6 +1,6 @@
 namespace BackupManager.Hub.Notifications;
 
-/// <summary>Канал уведомлений. Telegram — нулевой: бот сравнивает канал получателя с 0.</summary>
+/// <summary>Канал уведомлений.</summary>
 public enum HubChannel
 {
     Telegram,

@@ -77,7 +77,7 @@ public sealed class HubSelfBackupService
             return _archives;
         }
 
-        var secret = await _secrets.GetAsync("hub.selfbackup.password", cancellationToken);
+        var secret = await _secrets.GetAsync(HubSelfBackupSettings.PasswordSecretId, cancellationToken);
         // A whitespace-only password is rejected too. The failure happens before any file is
         // collected and ends up in the history's LastError.
         if (string.IsNullOrWhiteSpace(secret))
@@ -87,7 +87,7 @@ public sealed class HubSelfBackupService
                 "Секрет «hub.selfbackup.password» пуст.",
                 null);
         }
-        return new EncryptedZipArchiveWriter(secret, _logger, 1048576);
+        return new EncryptedZipArchiveWriter(secret, _logger, 1024 * 1024);
     }
 
     /// <summary>

@@ -1,11 +1,4 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using BackupManager.Core.Model;
-using BackupManager.Hub.Data;
-using BackupManager.Hub.Email;
-using Dapper;
-using Microsoft.Extensions.Options;
 
 namespace BackupManager.Hub.Services;
 

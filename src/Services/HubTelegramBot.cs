@@ -322,7 +322,7 @@ public sealed class HubTelegramBot
         // Chat ids are compared with exact ordinal equality; a disabled recipient is treated like
         // a stranger.
         var recipient = recipients.FirstOrDefault(r =>
-            r.Channel == 0 && r.Enabled != 0 && r.ChatId == chatId);
+            r.Channel == HubChannel.Telegram && r.Enabled != 0 && r.ChatId == chatId);
 
         if (recipient is null)
         {
@@ -419,16 +419,16 @@ public sealed class HubTelegramBot
         var reports = await _repository.GetReportsAsync(null, null, false, days: 1, limit: 500, cancellationToken);
 
         return reports
-            .Where(r => r.Status is 4 or 5 or 6
-                        || r.Kind is 2 or 3)
+            .Where(r => r.Status is (int)BackupStatus.Failed or (int)BackupStatus.Interrupted or (int)BackupStatus.PreflightFailed
+                        || r.Kind is (int)ReportKind.Miss or (int)ReportKind.Heartbeat)
             .Where(r => HubNotifier.Matches(scope, r.ClientName ?? r.MachineName))
             .Select(r => new BotProblem(
                 r.CreatedAtUtcText,
                 string.IsNullOrWhiteSpace(r.ClientName) ? r.MachineName : r.ClientName!,
                 r.MachineName,
                 r.JobName,
-                r.Status == 4
-                && r.Kind is not (2 or 3),
+                r.Status == (int)BackupStatus.Failed
+                && r.Kind is not ((int)ReportKind.Miss or (int)ReportKind.Heartbeat),
                 r.ErrorMessage ?? HubFormat.Warnings(r.WarningsJson).FirstOrDefault()))
             .ToList();
     }

@@ -11,7 +11,6 @@ using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
 using BackupManager.Core.Naming;
 using BackupManager.Hub.Security;
-using BackupManager.Hub.Web;
 using BackupManager.Core.Storage;
 using Microsoft.Extensions.Logging;
 
@@ -320,10 +319,10 @@ public sealed class ReportCollector
             if (!file.Name.EndsWith(".report.json", StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var (report, parseFailed) = await TryDownloadAsync<BackupReport>(provider, file, cancellationToken);
-            // ParseFailed means the download itself failed. The file is left where it is, is not
+            var (report, downloadFailed) = await TryDownloadAsync<BackupReport>(provider, file, cancellationToken);
+            // DownloadFailed means the download itself failed. The file is left where it is, is not
             // counted, and the next round reads it again.
-            if (parseFailed)
+            if (downloadFailed)
                 continue;
 
             // Null here covers an empty file, unparseable JSON, and a file larger than
@@ -590,7 +589,7 @@ public sealed class ReportCollector
             // The uploaded file is signed from the full list, including Serial and UpdatedAtUtc.
             // Only the cache comparison ignores those fields.
             var signed = await _authority.SignBlockListAsync(list, cancellationToken);
-            var content = UTF8Encoding.UTF8.GetBytes(BackupJson.Serialize(signed));
+            var content = Encoding.UTF8.GetBytes(BackupJson.Serialize(signed));
 
             var remote = RemotePath.Combine(folder, "blocked.json");
 
@@ -622,8 +621,8 @@ public sealed class ReportCollector
     private async Task HandleStorageUsageAsync(
         IStorageProvider provider, RemoteFileInfo file, CancellationToken cancellationToken)
     {
-        var (usage, parseFailed) = await TryDownloadAsync<StorageUsageReport>(provider, file, cancellationToken);
-        if (parseFailed)
+        var (usage, downloadFailed) = await TryDownloadAsync<StorageUsageReport>(provider, file, cancellationToken);
+        if (downloadFailed)
             return;
 
         if (usage is not null)
@@ -665,8 +664,8 @@ public sealed class ReportCollector
         var notVerified = signature == ReportSignatureState.Signed;
         if (notVerified)
         {
-            var machine = await _repository.GetMachineRowsAsync(report.MachineName, cancellationToken);
-            notVerified = !machine.Any(row => SignsJobs(report, row));
+            var machines = await _repository.GetMachineRowsAsync(report.MachineName, cancellationToken);
+            notVerified = !machines.Any(row => SignsJobs(report, row));
         }
 
         if (notVerified)
@@ -719,9 +718,9 @@ public sealed class ReportCollector
         if (!settings.Signatures.IssuePassports)
             return;
 
-        var (request, parseFailed) = await TryDownloadAsync<ClientIdentityRequest>(
+        var (request, downloadFailed) = await TryDownloadAsync<ClientIdentityRequest>(
             provider, file, cancellationToken);
-        if (parseFailed)
+        if (downloadFailed)
             return;
 
         if (request is null)
@@ -783,7 +782,7 @@ public sealed class ReportCollector
         var authority = await _authority.GetAuthorityAsync(cancellationToken);
         identity = ClientIdentitySignature.SignIdentity(identity, authority);
 
-        var content = UTF8Encoding.UTF8.GetBytes(BackupJson.Serialize(identity));
+        var content = Encoding.UTF8.GetBytes(BackupJson.Serialize(identity));
         var remote = RemotePath.Combine(folder, identity.BuildFileName());
 
         // The passport is uploaded before any database change. The request file is deleted only at
@@ -1014,8 +1013,8 @@ public sealed class ReportCollector
     /// <param name="file">Файл с полным путём (как вернёт <see cref="IStorageProvider.ListFilesAsync"/>).</param>
     /// <param name="cancellationToken">Отмена.</param>
     /// <typeparam name="T">Ожидаемый тип в JSON.</typeparam>
-    /// <returns>Значение или null, если файл слишком велик, пуст или не разобран; признак ParseFailed — файл не прочитан с хранилища.</returns>
-    private async Task<(T? Value, bool ParseFailed)> TryDownloadAsync<T>(
+    /// <returns>Значение или null, если файл слишком велик, пуст или не разобран; признак DownloadFailed — файл не прочитан с хранилища.</returns>
+    private async Task<(T? Value, bool DownloadFailed)> TryDownloadAsync<T>(
         IStorageProvider provider, RemoteFileInfo file, CancellationToken cancellationToken) where T : class
     {
         // The size is the one reported by the listing, so an oversized file is refused without
