@@ -1,5 +1,4 @@
 using System.Net;
-using BackupManager.Application.Updates;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Security;

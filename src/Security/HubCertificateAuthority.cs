@@ -6,7 +6,6 @@ using System.Text.Json;
 using BackupManager.Application.Serialization;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Model;
-using BackupManager.Core.Processes;
 using BackupManager.Core.Security;
 using BackupManager.Hub.Data;
 using Microsoft.Extensions.Logging;

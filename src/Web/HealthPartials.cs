@@ -1,4 +1,3 @@
-using BackupManager.Infrastructure.Hub;
 using BackupManager.Infrastructure.Storage;
 
 namespace BackupManager.Hub.Web;

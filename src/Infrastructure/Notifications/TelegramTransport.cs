@@ -123,7 +123,7 @@ public sealed class TelegramTransport(ILogger<TelegramTransport> logger) : IDisp
             logger.LogError("Сертификат сервера Telegram не принят: {Errors}", errors);
             return false;
         }
-        var thumbprints = (chain?.ChainElements.Select(e => (X509Certificate)e.Certificate) ?? []).Prepend(certificate)
+        var thumbprints = (chain?.ChainElements.Select(e => e.Certificate) ?? []).Prepend(certificate)
             .Select(CertificateThumbprint.Compute).ToList();
         if (thumbprints.Any(actual => CertificateThumbprint.Matches(pin, actual)))
         {

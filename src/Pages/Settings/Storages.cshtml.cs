@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using BackupManager.Core.Abstractions;
-using BackupManager.Core.Ipc;
 using BackupManager.Core.Model;
 using BackupManager.Core.Security;
 using BackupManager.Core.Storage;

@@ -1,8 +1,0 @@
-// Namespaces that files import without using a type from them.
-namespace BackupManager.Infrastructure
-{
-}
-
-namespace BackupManager.Infrastructure.Hub
-{
-}
