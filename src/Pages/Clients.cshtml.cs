@@ -4,7 +4,6 @@ using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
 using BackupManager.Hub.Web;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace BackupManager.Hub.Pages;
 
@@ -194,12 +193,12 @@ public sealed class ClientsModel : HubPageModel
                     // Each day shows the worst machine state, ranked by Weight. One machine Ok and
                     // another Miss on a day gives Miss; a Bad on any machine wins over all. This
                     // relies on every machine having one day per calendar date.
-                    var by = calendar.Dates.Select((date, i) =>
+                    var worstDays = calendar.Dates.Select((date, i) =>
                             machines.Select(m => m.Days[i])
                                 .OrderByDescending(d => Weight(d.State)).First())
                         .ToList();
 
-                    return (machines.Count, (IReadOnlyList<CalendarDay>)by);
+                    return (machines.Count, (IReadOnlyList<CalendarDay>)worstDays);
                 });
 
             _hot = calendar.Clients.SelectMany(g => g)

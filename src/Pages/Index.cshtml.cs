@@ -3,9 +3,7 @@ using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
 using BackupManager.Hub.Services;
 using BackupManager.Hub.Web;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace BackupManager.Hub.Pages;
 
@@ -40,7 +38,7 @@ public sealed class IndexModel(HubRepository repository, HubSettingsRepository s
     /// </summary>
     public CalendarView Calendar { get; private set; } = OverviewCalendar.Build(
         [], new Dictionary<(string ClientKey, string MachineName), string>(),
-        DateTimeOffset.UnixEpoch, TimeZoneInfo.Utc, CalendarDays, TimeSpan.FromHours(26));
+        DateTimeOffset.UnixEpoch, TimeZoneInfo.Utc, CalendarDays, HubSettings.Default.SilenceAlarm);
 
     public HubSummary Summary { get; private set; } = new();
 
@@ -189,8 +187,7 @@ public sealed class IndexModel(HubRepository repository, HubSettingsRepository s
             return NotFound($"Компьютера «{machine}» клиента «{clientKey}» в центре нет — обновите страницу.");
         }
 
-        var machines = Digest.Items.SelectMany(item => item.Machines);
-        var digest = machines.FirstOrDefault(m => m.Machine.ClientKey == clientKey
+        var digest = Digest.Items.SelectMany(item => item.Machines).FirstOrDefault(m => m.Machine.ClientKey == clientKey
             && string.Equals(m.Machine.MachineName, machine, StringComparison.OrdinalIgnoreCase));
 
         return Partial("_DigestMachine", new DigestMachinePanel(row, digest, from, Zone, Now));
@@ -354,7 +351,7 @@ public sealed class IndexModel(HubRepository repository, HubSettingsRepository s
             machines.Count == 0
                 ? $"Клиент «{clientName}» отключён: задания на его машине запускаться не будут."
                 : $"Клиент «{clientName}» отключён вместе с машинами: {string.Join(", ", machines)}. "
-                    + $"Задания на них не запустятся, какой бы клиент в них ни стоял.",
+                    + "Задания на них не запустятся, какой бы клиент в них ни стоял.",
             cancellationToken);
     }
 

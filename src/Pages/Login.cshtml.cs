@@ -1,5 +1,4 @@
 using BackupManager.Core.Abstractions;
-using BackupManager.Core.Security;
 using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Services;
 using BackupManager.Hub.Web;
@@ -83,12 +82,12 @@ public sealed class LoginModel(
             new Claim(ClaimTypes.Name, security.Administration.Login)
         ], CookieAuthenticationDefaults.AuthenticationScheme);
         await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity));
-        var recovery = await secrets.GetAsync("hub.admin.recovery.pending", cancellationToken);
+        var recovery = await secrets.GetAsync(AdminRecovery.PendingSecretId, cancellationToken);
         if (!string.IsNullOrEmpty(recovery))
         {
             // Deleted before redirecting so the code is shown only once; TempData carries it to
             // the next request.
-            await secrets.DeleteAsync("hub.admin.recovery.pending", cancellationToken);
+            await secrets.DeleteAsync(AdminRecovery.PendingSecretId, cancellationToken);
             TempData["RecoveryCode"] = recovery;
             // Non-local return addresses are dropped here and below.
             return RedirectToPage("/Settings/RecoveryCode", new { returnUrl = Url.IsLocalUrl(ReturnUrl) ? ReturnUrl : null });

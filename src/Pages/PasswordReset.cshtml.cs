@@ -1,12 +1,9 @@
-using System.ComponentModel.DataAnnotations;
 using BackupManager.Core.Licensing;
-using BackupManager.Core.Security;
 using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Services;
 using BackupManager.Hub.Web;
 using BackupManager.Core.Abstractions;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace BackupManager.Hub.Pages;
 
@@ -61,7 +58,7 @@ public sealed class PasswordResetModel(HubSettingsRepository settings, HubLicens
         // stored password is the untrimmed value.
         if ((Password ?? string.Empty).Trim().Length < 8)
         {
-            Error = $"Новый пароль должен быть не короче {8} знаков.";
+            Error = "Новый пароль должен быть не короче 8 знаков.";
             return Page();
         }
 

@@ -3,7 +3,6 @@ using BackupManager.Hub.Configuration;
 using BackupManager.Hub.Data;
 using BackupManager.Hub.Web;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace BackupManager.Hub.Pages;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Model;
 using BackupManager.Core.Security;
@@ -221,11 +220,11 @@ public sealed class IndexModel : HubPageModel
             await LoadAsync(cancellationToken);
             CheckResult = isSftp
                 ? string.Join(Environment.NewLine,
-                    $"Ключ SSH сервера запомнен — дальше центр подключается только к серверу с этим ключом.",
+                    "Ключ SSH сервера запомнен — дальше центр подключается только к серверу с этим ключом.",
                     $"Сервер: {info.Subject}",
                     $"Отпечаток: {info.Thumbprint}")
                 : string.Join(Environment.NewLine,
-                    $"Сертификат сервера запомнен — дальше принимается только он.",
+                    "Сертификат сервера запомнен — дальше принимается только он.",
                     $"Кому выдан: {info.Subject}",
                     $"Кем выдан: {info.Issuer}",
                     $"Действует: {HubFormat.Full(info.ValidFromUtc)} — {HubFormat.Full(info.ValidToUtc)}",
@@ -321,7 +320,7 @@ public sealed class IndexModel : HubPageModel
         // Clearing takes precedence over a new password posted in the same form.
         if (clearArchivePassword)
         {
-            await _secrets.DeleteAsync("hub.selfbackup.password", cancellationToken);
+            await _secrets.DeleteAsync(HubSelfBackupSettings.PasswordSecretId, cancellationToken);
             protect = false;
             note = " Пароль к архиву снят: следующая копия будет открытой.";
         }
@@ -334,7 +333,7 @@ public sealed class IndexModel : HubPageModel
                 return RedirectToPage();
             }
 
-            await _secrets.SetAsync("hub.selfbackup.password", password, cancellationToken);
+            await _secrets.SetAsync(HubSelfBackupSettings.PasswordSecretId, password, cancellationToken);
             protect = true;
             note = " Пароль к архиву сохранён — запишите его отдельно: без него копию не открыть.";
         }

@@ -1,5 +1,3 @@
-using System.Text.Encodings.Web;
-using System;
 using BackupManager.Core.Model;
 using BackupManager.Hub.Services;
 using BackupManager.Hub.Web;

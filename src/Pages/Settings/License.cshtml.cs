@@ -1,9 +1,3 @@
-using System.Text.Encodings.Web;
-using Microsoft.Extensions.Logging;
-using System;
-using System.IO;
-using System.Security.Cryptography;
-using System.Text.Json;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Model;
 using BackupManager.Hub.Configuration;

@@ -1,9 +1,4 @@
-using System.Collections;
-using System.Runtime.CompilerServices;
 using BackupManager.Hub.Data;
-using BackupManager.Hub.Web;
-using BackupManager.Core.Security;
-using Microsoft.AspNetCore.Mvc;
 
 namespace BackupManager.Hub.Pages.Settings;
 

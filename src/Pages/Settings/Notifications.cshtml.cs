@@ -8,7 +8,6 @@ using BackupManager.Hub.Web;
 using BackupManager.Infrastructure.Notifications;
 using Microsoft.AspNetCore.Mvc;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace BackupManager.Hub.Pages.Settings;
 
@@ -59,7 +58,6 @@ public sealed class NotificationsModel(
     /// <summary>Результат проверки связи — показывается под соответствующим каналом.</summary>
     public string? CheckResult { get; private set; }
 
-    /// <inheritdoc />
     public async Task OnGetAsync(CancellationToken cancellationToken) => await LoadAsync(cancellationToken);
 
     /// <summary>Сохраняет настройки Telegram и при необходимости заменяет токен.</summary>

@@ -4,7 +4,6 @@ using BackupManager.Core.Model;
 using BackupManager.Core.Security;
 using BackupManager.Core.Storage;
 using BackupManager.Hub.Configuration;
-using BackupManager.Hub.Security;
 using BackupManager.Hub.Services;
 using BackupManager.Hub.Web;
 using BackupManager.Infrastructure.Storage;
@@ -60,7 +59,7 @@ public sealed class StoragesModel : HubPageModel
     /// <summary>
     /// This must match the limit of 10 enforced in OnPostSaveAsync.
     /// </summary>
-    public bool CanAdd => Settings.AdditionalStorages.Count < 10;
+    public bool CanAdd => Settings.AdditionalStorages.Count < HubSettings.MaxAdditionalStorages;
 
     public async Task OnGetAsync(string? edit, CancellationToken cancellationToken)
     {
@@ -91,7 +90,7 @@ public sealed class StoragesModel : HubPageModel
             return RedirectToPage();
         }
         // The limit counts only additions. Editing an existing storage is allowed even at 10.
-        if (existing is null && settings.AdditionalStorages.Count >= 10)
+        if (existing is null && settings.AdditionalStorages.Count >= HubSettings.MaxAdditionalStorages)
         {
             Say("Больше 10 дополнительных хранилищ завести нельзя: " +
                 "каждое обходится при каждом опросе.", "bad");
