@@ -22,10 +22,10 @@ namespace BackupManager.Hub.Pages.Shared
             // Each computer is listed once per (ClientKey, MachineName) pair, and the first entry
             // wins, so a computer present twice in Machines adds one row and counts once. Order
             // follows first appearance.
-            var people = item.Machines.GroupBy((x) => (x.Machine.ClientKey, x.Machine.MachineName)).Select((g) => g.First()).ToList();
+            var rows = item.Machines.GroupBy((x) => (x.Machine.ClientKey, x.Machine.MachineName)).Select((g) => g.First()).ToList();
             // Clients are counted after de-duplication, so this is the number of distinct
             // ClientKey values among the listed rows.
-            var clients = people.Select((x) => x.Machine.ClientKey).Distinct().Count();
+            var clients = rows.Select((x) => x.Machine.ClientKey).Distinct().Count();
 
 #line default
 #line hidden
@@ -35,21 +35,21 @@ namespace BackupManager.Hub.Pages.Shared
        // A failure group needs at least one machine, because Machines[0] is read. The heading is
        // that issue's text cut before ". Копия не засчитана". If the marker is absent, Split
        // returns the whole text.
-       Write(item.IsFailure ? item.Machines[0].Issue.Text.Split(". Копия не засчитана", StringSplitOptions.None)[0] : $"Молчат {people.Count} {Plural(people.Count, "компьютер", "компьютера", "компьютеров")}");
+       Write(item.IsFailure ? item.Machines[0].Issue.Text.Split(". Копия не засчитана", StringSplitOptions.None)[0] : $"Молчат {rows.Count} {Plural(rows.Count, "компьютер", "компьютера", "компьютеров")}");
 
 #line default
 #line hidden
             WriteLiteral("</h2>\n        <p>");
 
 #line 16 "/Pages/Shared/_DigestGroup.cshtml"
-      Write(people.Count);
+      Write(rows.Count);
 
 #line default
 #line hidden
             WriteLiteral(" ");
 
 #line 16 "/Pages/Shared/_DigestGroup.cshtml"
-                          Write(Plural(people.Count, "компьютер", "компьютера", "компьютеров"));
+                          Write(Plural(rows.Count, "компьютер", "компьютера", "компьютеров"));
 
 #line default
 #line hidden
@@ -78,7 +78,7 @@ namespace BackupManager.Hub.Pages.Shared
 
 #line 21 "/Pages/Shared/_DigestGroup.cshtml"
      // The search box appears only when there are more than 12 rows.
-     if (people.Count > 12)
+     if (rows.Count > 12)
     {
 
 #line default
@@ -93,7 +93,7 @@ namespace BackupManager.Hub.Pages.Shared
             WriteLiteral("    <div class=\"group-list\">\n");
 
 #line 25 "/Pages/Shared/_DigestGroup.cshtml"
-         foreach (var person in people)
+         foreach (var row in rows)
         {
 
 #line default
@@ -101,14 +101,14 @@ namespace BackupManager.Hub.Pages.Shared
             WriteLiteral("            <button type=\"button\" class=\"group-row\" data-panel=\"machine\" data-client=\"");
 
 #line 26 "/Pages/Shared/_DigestGroup.cshtml"
-                                                                   Write(person.Machine.ClientKey);
+                                                                   Write(row.Machine.ClientKey);
 
 #line default
 #line hidden
             WriteLiteral("\" data-machine=\"");
 
 #line 26 "/Pages/Shared/_DigestGroup.cshtml"
-                                                                                                    Write(person.Machine.MachineName);
+                                                                                                    Write(row.Machine.MachineName);
 
 #line default
 #line hidden
@@ -127,21 +127,21 @@ namespace BackupManager.Hub.Pages.Shared
                        // The search text joins title, Windows name and client name. Lower-casing
                        // uses the invariant culture, so the result does not depend on the server
                        // culture.
-                       Write($"{person.Machine.Title} {person.Machine.MachineName} {person.Machine.ClientName}".ToLowerInvariant());
+                       Write($"{row.Machine.Title} {row.Machine.MachineName} {row.Machine.ClientName}".ToLowerInvariant());
 
 #line default
 #line hidden
             WriteLiteral("\">\n                <b>");
 
 #line 28 "/Pages/Shared/_DigestGroup.cshtml"
-              Write(person.Machine.Title);
+              Write(row.Machine.Title);
 
 #line default
 #line hidden
             WriteLiteral("</b><span>");
 
 #line 28 "/Pages/Shared/_DigestGroup.cshtml"
-                                 Write(person.Machine.ClientName);
+                                 Write(row.Machine.ClientName);
 
 #line default
 #line hidden
@@ -150,7 +150,7 @@ namespace BackupManager.Hub.Pages.Shared
 #line 29 "/Pages/Shared/_DigestGroup.cshtml"
                // In a failure group a streak of 1 or less reads "сегодня". In a silence group the
                // row shows how long there have been no reports.
-               Write(item.IsFailure ? person.Streak > 1 ? $"{person.Streak}-й день" : "сегодня" : "нет отчётов " + SinceReport(person.Machine.LastAtUtc));
+               Write(item.IsFailure ? row.Streak > 1 ? $"{row.Streak}-й день" : "сегодня" : "нет отчётов " + SinceReport(row.Machine.LastAtUtc));
 
 #line default
 #line hidden

@@ -27,7 +27,7 @@ namespace BackupManager.Hub.Pages.Shared
             var culture = CultureInfo.GetCultureInfo("ru-RU");
             // The problem's own fortnight wins. Otherwise the machine's last 14 days are used, or
             // all of them when there are 14 or fewer.
-            var fortnight = problem?.Fortnight ?? (m.Days.Count <= 14 ? m.Days : (IReadOnlyList<CalendarDay>)m.Days.Skip(m.Days.Count - 14).ToList());
+            var fortnight = problem?.Fortnight ?? (m.Days.Count <= 14 ? m.Days : m.Days.Skip(m.Days.Count - 14).ToList());
             // Silence is checked before Hot, so a silent machine reads "молчит" even when Hot is
             // also set.
             var status = m.Silent ? "silent" : m.Hot ? "bad" : "ok";
@@ -158,7 +158,7 @@ WriteAttributeValue("", 2590, problem?.LastProvenUtc is DateTimeOffset last && M
                                                                                                                                                        // Fallback order: the problem's last proven copy,
                                                                                                                                                        // then the machine's last report but only if its
                                                                                                                                                        // state was Ok, then "не было".
-                                                                                                                                                       Write(problem?.LastProvenUtc is DateTimeOffset proven ? Ago(proven) + " · " + LocalTime(proven, culture) : m.LastState == DayState.Ok && m.LastAtUtc is DateTimeOffset last2 ? Ago(last2) + " · " + LocalTime(last2, culture) : "не было");
+                                                                                                                                                       Write(problem?.LastProvenUtc is DateTimeOffset proven ? Ago(proven) + " · " + LocalTime(proven, culture) : m.LastState == DayState.Ok && m.LastAtUtc is DateTimeOffset lastReport ? Ago(lastReport) + " · " + LocalTime(lastReport, culture) : "не было");
 
 #line default
 #line hidden

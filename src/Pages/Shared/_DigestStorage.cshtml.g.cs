@@ -30,7 +30,7 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
         var localNow = System.TimeZoneInfo.ConvertTime(Model.Now, Model.Zone);
         // Tight wins over Soon. A null value makes Razor leave the class attribute off the Free
         // and Forecast cells.
-        var bad = s.Tight ? "bad" : (s.Soon ? "warn" : null);
+        var cellClass = s.Tight ? "bad" : (s.Soon ? "warn" : null);
         // Machines are compared ignoring case, so jobs on "PC1" and "pc1" count as one computer.
         var hosts = s.Writers.Select(w => w.Machine).Distinct(StringComparer.OrdinalIgnoreCase).Count();
 
@@ -124,7 +124,7 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
 #nullable restore
         // The time of the latest report is shown in Model.Zone. The suffix is omitted when no
         // report time exists.
-        Write(s.MeasuredAtUtc is { } ourat ? " — по отчётам, последний " + System.TimeZoneInfo.ConvertTime(ourat, Model.Zone).ToString("d MMMM HH:mm", culture) : null);
+        Write(s.MeasuredAtUtc is { } measuredAt ? " — по отчётам, последний " + System.TimeZoneInfo.ConvertTime(measuredAt, Model.Zone).ToString("d MMMM HH:mm", culture) : null);
 #line default
 #line hidden
 #nullable disable
@@ -144,7 +144,7 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
         WriteLiteral("</dd>\n        <dt>Свободно</dt><dd");
         BeginWriteAttribute("class", " class=\"", 2219, "\"", 2233, 1);
 #nullable restore
-        WriteAttributeValue("", 2227, bad, 2227, 6, false);
+        WriteAttributeValue("", 2227, cellClass, 2227, 6, false);
 #line default
 #line hidden
 #nullable disable
@@ -166,14 +166,14 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
 #nullable disable
 #nullable restore
         // The 30-day window is fixed text here.
-        Write($", среднее за {30} дней");
+        Write(", среднее за 30 дней");
 #line default
 #line hidden
 #nullable disable
         WriteLiteral("</dd>\n        <dt>Прогноз</dt><dd");
         BeginWriteAttribute("class", " class=\"", 2563, "\"", 2577, 1);
 #nullable restore
-        WriteAttributeValue("", 2571, bad, 2571, 6, false);
+        WriteAttributeValue("", 2571, cellClass, 2571, 6, false);
 #line default
 #line hidden
 #nullable disable
@@ -254,7 +254,7 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
 #nullable restore
             // These length limits are enforced only by the browser: 60 characters for the name,
             // 300 for the note.
-            WriteAttributeValue("", 3692, 60, 3692, 58, false);
+            WriteAttributeValue("", 3692, BackupManager.Hub.Data.HubRepository.StorageNameMaxLength, 3692, 58, false);
 #line default
 #line hidden
 #nullable disable
@@ -270,7 +270,7 @@ internal sealed class Pages_Shared__DigestStorage : global::Microsoft.AspNetCore
             WriteLiteral(" autocomplete=\"off\">\n        <label for=\"st-note\">Описание</label>\n        <div class=\"row\">\n            <input id=\"st-note\" type=\"text\" name=\"note\"");
             BeginWriteAttribute("maxlength", " maxlength=\"", 3957, "\"", 4027, 1);
 #nullable restore
-            WriteAttributeValue("", 3969, 300, 3969, 58, false);
+            WriteAttributeValue("", 3969, BackupManager.Hub.Data.HubRepository.StorageNoteMaxLength, 3969, 58, false);
 #line default
 #line hidden
 #nullable disable
