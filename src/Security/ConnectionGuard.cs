@@ -65,6 +65,9 @@ public sealed class ConnectionGuard
         // so each visitor is locked.
         lock (visitor)
         {
+            // Forget drops only an empty visitor, under this lock; one dropped while this call
+            // waited on the lock is listed again, so the attempt and any ban are kept.
+            _visitors.TryAdd(key, visitor);
             if (visitor.BannedUntilUtc is { } until && until > now)
             {
                 Interlocked.Increment(ref _refused);
